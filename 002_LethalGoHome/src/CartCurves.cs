@@ -48,7 +48,7 @@ internal sealed class GameCurve
 
         var right = 1;
         // right becomes the first key past t, capped at the last key, and the segment takes its
-        // type and tangents from the left key's row.
+        // type from the left key's row.
         while (right < px.Length - 1 && px[right] <= t)
             right++;
         var left = right - 1;
@@ -66,9 +66,10 @@ internal sealed class GameCurve
             case 5: // hermite, with the tangents scaled over the span
             {
                 // The tangents are per unit of t, so multiplying by span turns them into per unit
-                // of local. Both tangents come from the left key's row.
-                var m0 = ta[left] * span;
-                var m1 = tb[left] * span;
+                // of local. The segment leaves the left key by its out tangent and reaches the
+                // right key by its in tangent.
+                var m0 = tb[left] * span;
+                var m1 = ta[right] * span;
                 v = py[left] + m0 * local + (3f * (py[right] - py[left]) - 2f * m0 - m1) * local * local +
                     (2f * (py[left] - py[right]) + m0 + m1) * local * local * local;
                 break;
