@@ -241,7 +241,7 @@ namespace LethalGoHome
             "_EMISSIVE_COLOR_MAP", "_BENTNORMALMAP", "_HEIGHTMAP", "_PIXEL_DISPLACEMENT", "_VERTEX_DISPLACEMENT" };
         // Own copy of the template with its textures cleared, or a plain HDRP/Lit (or Standard) material.
         // Color goes into _BaseColor and _Color, whichever the shader has.
-        internal static Material MakeMaterial(Material template, string name, Color color, float metallic, float smoothness)
+        internal static Material MakeMaterial(Material template, string name, Color color, float metallic = 0f, float smoothness = 0f)
         {
             Material m;
             if (template != null)

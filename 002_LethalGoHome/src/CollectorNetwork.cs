@@ -104,8 +104,8 @@ internal static class CollectorNetwork {
             writer.WriteValueSafe(ref reply);
             writer.WriteValueSafe(ref id);
             writer.WriteValueSafe(ref collector.used);
-            int count = loadedItems.Count;
-            writer.WriteValueSafe(ref count);
+            int loadedCount = loadedItems.Count;
+            writer.WriteValueSafe(ref loadedCount);
             foreach (GrabbableObject loadedItem in loadedItems) {
                 ulong itemId = loadedItem.NetworkObjectId;
                 Vector3 position = loadedItem.transform.localPosition;

@@ -11,6 +11,21 @@ namespace LethalGoHome
         internal const int Capacity = 15;
 
         /// <summary>
+        /// Why the host refused a Collector request; sent as one byte.
+        /// </summary>
+        internal static class Reason
+        {
+            internal const byte Empty = 0;
+            internal const byte MissingCart = 1;
+            internal const byte ShipFull = 2;
+            internal const byte Staging = 3;
+            internal const byte Unhandleable = 4;
+            internal const byte TooMany = 5;
+            internal const byte DistantPlayer = 6;
+            internal const byte Delivered = 7;
+        }
+
+        /// <summary>
         /// Only the first letter of the trimmed, upper-cased risk matters, so "s+" counts as S.
         /// Null is treated as empty: 1 with weather, otherwise 0.
         /// </summary>

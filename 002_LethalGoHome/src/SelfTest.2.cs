@@ -140,7 +140,7 @@ internal static partial class SelfTest
             CheckTurbineHeight(p, cart);
 
             // The ladder pad on the moon.
-            yield return LadderPadTest(p, cart, outward);
+            yield return LadderPadTest(outward, p, cart);
 
             // The Collector's turbines.
             yield return TurbineCollectorTest(p, cart);

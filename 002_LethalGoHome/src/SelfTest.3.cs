@@ -168,8 +168,8 @@ internal static partial class SelfTest
         bool loopsWere = CartConfig.SketchOutlines.Value;
 
         // outside first
-        yield return ft("moon outside", true);
-        yield return ft("moon outside", false);
+        yield return MeasureOutlines("moon outside", true);
+        yield return MeasureOutlines("moon outside", false);
 
         // the same numbers inside the facility, by the middle loose item there or else the lowest AI node
         GameObject node = RoundManager.Instance.insideAINodes == null
@@ -191,8 +191,8 @@ internal static partial class SelfTest
             p.isInsideFactory = true;
             yield return new WaitForSeconds(1f);
             Log($"Facility sample: {scrapInside.Count} loose items inside");
-            yield return ft("facility", true);
-            yield return ft("facility", false);
+            yield return MeasureOutlines("facility", true);
+            yield return MeasureOutlines("facility", false);
 
             // then with everything the mod draws hidden: what stays slow is not the mod's
             var hidden = new List<Behaviour>();
@@ -272,7 +272,7 @@ internal static partial class SelfTest
         }
         var tr = Traverse.Create(cart);
 
-        if (Chainloader.PluginInfos.TryGetValue("com.example.lc.lethalsettings", out var lsInfo))
+        if (Chainloader.PluginInfos.TryGetValue("com.willis.lc.lethalsettings", out var lsInfo))
         {
             var menuType = lsInfo.Instance.GetType().Assembly.GetType("LethalSettings.UI.ModMenu");
             // True only when the static field exists and holds a non-empty collection. A missing
@@ -562,7 +562,7 @@ internal static partial class SelfTest
         tr.Field("jumpWindow").SetValue(0f);
         yield return new WaitForSeconds(1f);
 
-        yield return ViewAndUpgradeTest(p, cart, floor, dir, half, yaw);
+        yield return ViewAndUpgradeTests(p, cart, floor, yaw, dir, half);
     }
 
     private static string TypeMagnet(Terminal terminal, string command)

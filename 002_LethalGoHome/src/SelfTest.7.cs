@@ -135,6 +135,11 @@ namespace LethalGoHome
             yield return new WaitForSeconds(6f);
             PerfProbe.Report(label + (loops ? ", circles on" : ", circles off"));
         }
+        // The settings menu type that MenuList and MenuHasCart read their lists from.
+        struct dd
+        {
+            public Type menuType;
+        }
         static System.Collections.IEnumerable MenuList(string field, ref dd a)
         {
             // This reads a static field. It returns null when the field is missing or not
@@ -154,7 +159,7 @@ namespace LethalGoHome
             }
             return false;
         }
-        static float TurnBy(float degrees, ref de a)
+        static float Flick(float degrees, ref ViewTestContext a)
         {
             float before = a.p.thisPlayerBody.eulerAngles.y;
             a.before.Invoke(null, new object[] { a.p });
@@ -166,7 +171,7 @@ namespace LethalGoHome
             // after hook.
             return Mathf.DeltaAngle(before, a.p.thisPlayerBody.eulerAngles.y);
         }
-        static string RunCommand(string command, ref de a)
+        static string FireBuy(string command, ref ViewTestContext a)
         {
             a.terminal.screenText.text = "\n\n" + command;
             // textAdded limits parsing to the typed command, not the leading newlines.

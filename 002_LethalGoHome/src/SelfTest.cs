@@ -63,7 +63,7 @@ namespace LethalGoHome
             // Clients and a disabled test return here, so only the server runs the routine.
             if (!Enabled || NetworkManager.Singleton == null || !NetworkManager.Singleton.IsServer)
                 return;
-            StartOfRound.Instance.StartCoroutine(CartConfig.ItemBench.Value ? Bench() : Run());
+            StartOfRound.Instance.StartCoroutine(CartConfig.ItemBench.Value ? ItemBench() : Run());
         }
 
         private static string TypeTerminal(Terminal terminal, string command)

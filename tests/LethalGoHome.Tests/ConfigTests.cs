@@ -8,8 +8,20 @@ using Xunit;
 
 namespace LethalGoHome.Tests
 {
-    public class ConfigTests
+    public class ConfigTests : IDisposable
     {
+        // Binding replaces the plug-in's settings and the game folder: both go back afterwards, so
+        // the running game keeps its own.
+        private readonly string rootWas = BepInEx.Paths.GameRootPath;
+        private readonly object[] settingsWere = Array.ConvertAll(Settings, f => f.GetValue(null));
+        private static readonly System.Reflection.FieldInfo[] Settings = typeof(CartConfig).GetFields();
+
+        public void Dispose()
+        {
+            for (int i = 0; i < Settings.Length; i++) Settings[i].SetValue(null, settingsWere[i]);
+            BepInEx.Paths.SetGameRoot(rootWas);
+        }
+
         // Binds the plug-in's settings over a config file that holds the given lines, as a start
         // with that file on disk does, and returns the file's text afterwards.
         private static string BindOver(string fileText, out ConfigFile cfg)
