@@ -38,6 +38,7 @@ public class GrabbableObject : NetworkBehaviour
     {
         propColliders = GetComponentsInChildren<Collider>(true);
         if (mainObjectRenderer == null) mainObjectRenderer = GetComponent<MeshRenderer>();
+        if (insertedBattery == null && itemProperties != null && itemProperties.requiresBattery) insertedBattery = new Battery(false, 1f);
         if (!isHeld && fallTime < 1f) FallToGround();
     }
 

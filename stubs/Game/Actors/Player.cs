@@ -99,15 +99,19 @@ namespace GameNetcodeStuff
         {
             if (hooked || Act("Jump") == null) return;
             hooked = true;
-            Act("Jump").performed += Jump_performed;
-            Act("Crouch").performed += Crouch_performed;
-            Act("Interact").performed += Interact_performed;
-            Act("Discard").performed += Discard_performed;
-            Act("ActivateItem").performed += ActivateItem_performed;
-            Act("ActivateItem").canceled += ActivateItem_canceled;
-            Act("ItemSecondaryUse").performed += ItemSecondaryUse_performed;
-            Act("ItemTertiaryUse").performed += ItemTertiaryUse_performed;
-            Act("SwitchItem").performed += ScrollMouse_performed;
+            void On(string action, Action<InputAction.CallbackContext> handler)
+            {
+                if (Act(action) is InputAction a) a.performed += handler;
+            }
+            On("Jump", Jump_performed);
+            On("Crouch", Crouch_performed);
+            On("Interact", Interact_performed);
+            On("Discard", Discard_performed);
+            On("ActivateItem", ActivateItem_performed);
+            On("ItemSecondaryUse", ItemSecondaryUse_performed);
+            On("ItemTertiaryUse", ItemTertiaryUse_performed);
+            On("SwitchItem", ScrollMouse_performed);
+            if (Act("ActivateItem") is InputAction use) use.canceled += ActivateItem_canceled;
         }
 
         /// <summary>True while this is the live, controlled, local player free to act.</summary>
@@ -447,19 +451,15 @@ namespace GameNetcodeStuff
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool AllowPlayerDeath() => true;
 
-        /// <summary>Lowers health on the owner; a hit that leaves nothing kills.</summary>
+        /// <summary>Lowers health on the owner; at 0 the player dies (KillPlayer).</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void DamagePlayer(int damageNumber, bool hasDamageSFX = true, bool callRPC = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown,
             int deathAnimation = 0, bool fallDamage = false, Vector3 force = default)
         {
             if (!IsOwner || isPlayerDead || !AllowPlayerDeath()) return;
-            if (health - damageNumber <= 0)
-            {
-                KillPlayer(force, true, causeOfDeath, deathAnimation);
-                return;
-            }
             health = Mathf.Clamp(health - damageNumber, 0, 100);
             if (HUDManager.Instance != null) HUDManager.Instance.UpdateHealthUI(health, true);
+            if (health <= 0) KillPlayer(force, true, causeOfDeath, deathAnimation);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

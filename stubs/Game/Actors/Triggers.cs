@@ -26,7 +26,7 @@ public class InteractTrigger : MonoBehaviour
     public bool interactable = true, oneHandedItemAllowed = true, twoHandedItemAllowed, holdInteraction, triggerOnce;
     public bool interactCooldown = true, isLadder, disableTriggerMesh, hidePlayerItem, allowUseWhileInAnimation;
     public bool specialCharacterAnimation, stopAnimationManually, lockPlayerPosition, setVehicleAnimation, clampLooking;
-    public float cooldownTime = 1f, timeToHold = 0.5f, timeToHoldSpeedMultiplier = 1f, animationWaitTime = 2f;
+    public float cooldownTime = 1f, timeToHold = 0.5f, timeToHoldSpeedMultiplier = 1f, animationWaitTime;
     public float minVerticalClamp, maxVerticalClamp, horizontalClamp;
     public Transform playerPositionNode, overridePlayerParent, topOfLadderPosition, bottomOfLadderPosition;
     public InteractEvent onInteract = new InteractEvent(), onInteractEarly = new InteractEvent(), onInteractEarlyOtherClients = new InteractEvent();
