@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using StandIn;
-using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
