@@ -7,21 +7,18 @@ using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace LethalGoHome.Tests
 {
     /// <summary>The cart's load: scooping, loading by hand, spilling, taking, the ship, the seat and the magnet.</summary>
     public class CartLoadTests : IDisposable
     {
-        readonly ITestOutputHelper o;
         readonly List<NetworkObject> spawned = new List<NetworkObject>();
         readonly int maxItems, health;
         readonly bool scoopEquipment, spillOnDamage;
 
-        public CartLoadTests(ITestOutputHelper o)
+        public CartLoadTests()
         {
-            this.o = o;
             Game.Start();
             maxItems = CartConfig.MaxItems.Value;
             scoopEquipment = CartConfig.ScoopEquipment.Value;
@@ -118,8 +115,9 @@ namespace LethalGoHome.Tests
         // Takes the item from the floor with E.
         static void Hold(GrabbableObject g)
         {
-            Vector3 at = g.transform.position;
-            StandAndLook(at + (P.transform.position - at).normalized * 1.3f + Vector3.down * at.y, at);
+            Vector3 at = g.transform.position, away = P.transform.position - at;
+            away.y = 0f;
+            StandAndLook(new Vector3(at.x, 0f, at.z) + away.normalized * 1.3f, at);
             Tap(Key.E, 20);
             Assert.Equal(g, P.currentlyHeldObjectServer);
         }
@@ -133,6 +131,8 @@ namespace LethalGoHome.Tests
 
         static bool Scanned(GrabbableObject g) => g.GetComponentInChildren<ScanNodeProperties>(true).gameObject.activeSelf;
 
+        // On the moon, in a row ahead of the cart: scrap, a two-handed crate, scrap, a flashlight and
+        // scrap again, with room for two. Walking pace is 4 m/s; a burst lifts it above 6.
         [Fact]
         public void PushedCartScoopsLooseScrapWithABurstEach()
         {
@@ -159,9 +159,10 @@ namespace LethalGoHome.Tests
             }
             Keyboard.current.Release(Key.W);
             GameHost.Tick(10);
-            Assert.Equal(new GrabbableObject[] { sheet, robot }, cart.RefreshContents().OrderBy(g => g.transform.position.x < -25f));
+            Assert.Equal(2, cart.ContentCount);
             Assert.Equal(2, bursts);
-            foreach (var left in new[] { crate, light, third }) Assert.NotEqual(cart.transform, left.transform.parent);
+            Assert.All(new[] { sheet, robot }, g => Assert.Equal(cart.transform, g.transform.parent));
+            Assert.All(new[] { crate, light, third }, g => Assert.NotEqual(cart.transform, g.transform.parent));
         }
 
         [Fact]
@@ -179,6 +180,7 @@ namespace LethalGoHome.Tests
             Assert.InRange(sheet.transform.localPosition.y, CartPrefab.FloorTop, CartPrefab.WallTop);
         }
 
+        // Three items loaded by hand; pushing, charging (held left button), then hurt.
         [Fact]
         public void HurtWhilePushingCancelsTheChargeAndSpills()
         {
@@ -204,9 +206,11 @@ namespace LethalGoHome.Tests
             {
                 Assert.InRange(Vector3.Distance(g.transform.position, cart.transform.position), 1.2f, 4.5f);
                 Assert.True(Scanned(g));
+                Assert.True(Round.shipInnerRoomBounds.bounds.Contains(g.transform.position + Vector3.up * 0.1f));
             }
         }
 
+        // Carrying scrap and a flashlight, E on the handle; then G and E three more times.
         [Fact]
         public void TakingTheCartDropsScrapKeepsToolsAndNeverCopiesIt()
         {
@@ -234,6 +238,7 @@ namespace LethalGoHome.Tests
             Assert.Equal(carts, UnityEngine.Object.FindObjectsOfType<ShoppingCartItem>().Length);
         }
 
+        // Pushed from the moon through the open door, scooping $25 and $35 on the way.
         [Fact]
         public void CartWheeledIntoTheShipBringsItsLoadIn()
         {
@@ -270,10 +275,12 @@ namespace LethalGoHome.Tests
                 Tap(leave, 30);
                 Assert.Null(P.currentTriggerInAnimationWith);
                 Assert.NotEqual(cart.transform, P.transform.parent);
-                Assert.InRange(Vector3.Distance(P.transform.position, cart.transform.position), 0.8f, 1.3f);
+                Assert.InRange(cart.transform.InverseTransformPoint(P.transform.position).x, 0.9f, 1.1f);
             }
         }
 
+        // A loaded cart 4 m from the door (first with the player sitting in it), one 12 m out, and
+        // one pushed toward the door after the magnet is bought at the terminal.
         [Fact]
         public void OwnedMagnetPullsNearCartsAboard()
         {
@@ -291,10 +298,17 @@ namespace LethalGoHome.Tests
                 DropInto(near);
                 Assert.Equal(near.transform, sheet.transform.parent);
                 int collected = RoundManager.Instance.scrapCollectedInLevel;
+                StandAndLook(near.transform.TransformPoint(new Vector3(1.6f, 0f, 0.05f)), near.transform.TransformPoint(new Vector3(0.6f, 0.75f, 0.05f)));
+                Tap(Key.E);
                 terminal.groupCredits = 1000;
                 Assert.Contains("Purchase requested", GameHost.Type("buy cart magnet"));
                 Assert.Equal(1000 - CartConfig.MagnetPrice.Value, terminal.groupCredits);
                 GameHost.Run(1.5f);
+                // Nobody is pulled in with the cart: it waits until its rider is out.
+                Assert.Equal(near.hopTrigger, P.currentTriggerInAnimationWith);
+                Assert.False(near.isInShipRoom);
+                Tap(Key.Space);
+                GameHost.Run(1f);
                 Assert.Equal(Round.elevatorTransform, near.transform.parent);
                 Assert.True(near.isInShipRoom && sheet.isInShipRoom);
                 Assert.True(Round.shipInnerRoomBounds.bounds.Contains(near.transform.position + Vector3.up * 0.2f));
@@ -320,6 +334,132 @@ namespace LethalGoHome.Tests
                 ES3.DeleteKey("LGH_CartMagnet", save);
                 terminal.groupCredits = credits;
             }
+        }
+
+        // Each case: a loose item beside a cart in the ship, in the given state, asked to be scooped
+        // the way a pushing client asks; the host takes it in only when the rules allow.
+        [Theory]
+        [InlineData("Metal sheet", false, false, false, false, true)]
+        [InlineData("Flashlight", false, false, false, false, false)]
+        [InlineData("Flashlight", true, false, false, false, true)]
+        [InlineData("Big crate", true, false, false, false, false)]
+        [InlineData("Metal sheet", false, true, false, false, false)]
+        [InlineData("Metal sheet", false, false, true, false, false)]
+        [InlineData("Metal sheet", false, false, false, true, false)]
+        public void ScoopTakesOnlyWhatTheRulesAllow(string name, bool equipment, bool inShip, bool falling, bool full, bool taken)
+        {
+            CartConfig.ScoopEquipment.Value = equipment;
+            CartConfig.MaxItems.Value = 1;
+            var cart = Cart(new Vector3(0f, 0.1f, 0f), 0f);
+            var item = Item(name, new Vector3(2f, 0.1f, 2f));
+            var other = Item("Toy robot", new Vector3(-2f, 0.1f, 2f));
+            GameHost.Run(1f);
+            if (full) CartNetwork.RequestScoop(cart, other, cart.NextPileLocalPosition(other));
+            item.isInShipRoom = item.isInElevator = inShip;
+            if (falling) item.fallTime = 0.5f;
+            Assert.Equal(taken, cart.CanScoop(item) && cart.HasRoom);
+            CartNetwork.RequestScoop(cart, item, cart.NextPileLocalPosition(item));
+            Assert.Equal(taken, item.transform.parent == cart.transform);
+        }
+
+        [Theory]
+        [InlineData("Big crate", false)]
+        [InlineData("Metal sheet", true)]
+        public void TwoHandedItemsAndFullCartsTakeTheNormalDrop(string name, bool full)
+        {
+            CartConfig.MaxItems.Value = 1;
+            var cart = Cart(new Vector3(0f, 0.1f, 0f), 0f);
+            var item = Item(name, new Vector3(3f, 0.1f, 2f));
+            var first = Item("Toy robot", new Vector3(3f, 0.1f, -2f));
+            GameHost.Run(1f);
+            if (full) { Hold(first); DropInto(cart); Assert.Equal(cart.transform, first.transform.parent); }
+            Hold(item);
+            DropInto(cart);
+            GameHost.Run(1f);
+            Assert.NotEqual(cart.transform, item.transform.parent);
+            Assert.False(P.isHoldingObject);
+            Assert.True(item.transform.position.y < CartPrefab.FloorTop);
+        }
+
+        // One item in the cart, so a spill takes exactly it.
+        [Theory]
+        [InlineData(false, true)]
+        [InlineData(true, false)]
+        public void DamageSpillsOnlyWithSpillOnDamageAndCancelsAnyCharge(bool spill, bool charge)
+        {
+            CartConfig.SpillOnDamage.Value = spill;
+            var cart = Cart(new Vector3(-2f, 0.1f, 0f), 90f);
+            var sheet = Item("Metal sheet", new Vector3(1f, 0.1f, 2.5f));
+            GameHost.Run(1f);
+            Hold(sheet);
+            DropInto(cart, -1.7f);
+            TakeHandle(cart);
+            if (charge) Mouse.current.Press(0);
+            GameHost.Tick(10);
+            Assert.Equal(charge, cart.IsCharging);
+            P.DamagePlayer(10);
+            GameHost.Tick(30);
+            Assert.False(cart.IsCharging);
+            Assert.Equal(spill, sheet.transform.parent != cart.transform);
+        }
+
+        // With scrap in hand, E on anything but the cart grabs as usual; a two-handed load blocks
+        // taking the cart and is kept.
+        [Fact]
+        public void ScrapIsDroppedOnlyToTakeTheCart()
+        {
+            var cart = Cart(new Vector3(0f, 0.1f, 0f), 90f);
+            var sheet = Item("Metal sheet", new Vector3(-3f, 0.1f, 2.5f));
+            var robot = Item("Toy robot", new Vector3(-1f, 0.1f, 2.5f));
+            var crate = Item("Big crate", new Vector3(2f, 0.1f, 2.5f));
+            GameHost.Run(1f);
+            Hold(sheet);
+            Hold(robot);
+            Assert.Contains(sheet, P.ItemSlots);
+            P.DropAllHeldItems();
+            GameHost.Run(0.5f);
+            Hold(crate);
+            TakeHandle(cart);
+            GameHost.Run(1f);
+            Assert.False(cart.isHeld);
+            Assert.Equal(crate, P.currentlyHeldObjectServer);
+        }
+
+        // The rider climbs out to the cart's right, or to its left when a wall is there.
+        [Fact]
+        public void SeatExitAvoidsAWallOnTheRight()
+        {
+            var cart = Cart(new Vector3(0f, 0.1f, -3.3f), 90f);
+            GameHost.Run(1f);
+            StandAndLook(cart.transform.TransformPoint(new Vector3(-1.6f, 0f, 0.05f)), cart.transform.TransformPoint(new Vector3(-0.6f, 0.75f, 0.05f)));
+            Tap(Key.E);
+            Assert.Equal(cart.hopTrigger, P.currentTriggerInAnimationWith);
+            Tap(Key.Space);
+            Assert.Null(P.currentTriggerInAnimationWith);
+            Assert.InRange(cart.transform.InverseTransformPoint(P.transform.position).x, -1.1f, -0.9f);
+        }
+
+        [Theory]
+        [InlineData(true, true, false, false, false, 6f, 10, 1, 0, true)]
+        [InlineData(true, true, false, false, false, 3f, 10, 2, 12, true)]
+        [InlineData(false, true, false, false, false, 3f, 0, 1, 0, false)]
+        [InlineData(true, false, false, false, false, 3f, 0, 1, 0, false)]
+        [InlineData(true, true, true, false, false, 3f, 0, 1, 0, false)]
+        [InlineData(true, true, false, true, false, 3f, 0, 1, 0, false)]
+        [InlineData(true, true, false, false, true, 3f, 0, 1, 0, false)]
+        [InlineData(true, true, false, false, false, 6.01f, 0, 1, 0, false)]
+        [InlineData(true, true, false, false, false, float.NaN, 0, 1, 0, false)]
+        [InlineData(true, true, false, false, false, 3f, 10, 3, 12, false)]
+        [InlineData(true, true, false, false, false, 3f, int.MaxValue, 1, int.MaxValue, false)]
+        public void MagnetAttachRules(bool owned, bool landed, bool leaving, bool shipPhase, bool occupied, float distance,
+            int current, int incoming, int capacity, bool expected) =>
+            Assert.Equal(expected, MagnetRules.CanAttach(owned, landed, leaving, shipPhase, occupied, distance, 6f, current, incoming, capacity));
+
+        [Fact]
+        public void MagnetMeasuresTheDoorFlatAndOnlyWithinEightMetresOfHeight()
+        {
+            Assert.Equal(5f, CartMagnet.DoorDistance(new Vector3(3f, 8f, 4f), Vector3.zero), 4);
+            Assert.Equal(float.PositiveInfinity, CartMagnet.DoorDistance(new Vector3(3f, -8.5f, 4f), Vector3.zero));
         }
     }
 }
