@@ -103,7 +103,9 @@ namespace LethalGoHome.Tests
                 Chainloader.PluginInfos.Remove(Guid);
                 registered.SetValue(null, false);
                 ModSettingsPage.Register();
-                Assert.Equal((LogLevel.Warning, true), (logged.Single().Item1, logged.Single().Item2.StartsWith("Could not register LethalSettings page")));
+                (LogLevel level, string text) = Assert.Single(logged);
+                Assert.Equal(LogLevel.Warning, level);
+                Assert.StartsWith("Could not register LethalSettings page", text);
                 Assert.Equal(mainCount, ModMenu.registeredMainMenuMods.Count);
                 Assert.Equal(gameCount, ModMenu.registeredQuickMenuMods.Count);
 
