@@ -230,5 +230,162 @@ namespace LethalGoHome.Tests
                 RadioNetwork.LoadTracks();
             }
         }
+            // ------------------------------------------------------------------ brass horns and juice pouch
+
+        [Fact]
+        public void BrassHornsAndJuicePouchAreScrapWithTheirModelsAndValuesAndSpawn()
+        {
+            Game.Start();
+            var kinds = new[]
+            {
+                ("Small fanfare horn", "brass_small", 47193), ("Fanfare tuba horn", "brass_tuba", 47194),
+                ("Curled fanfare horn", "brass_curled", 47195), ("Fanfare wind instrument", "wind_straight", 47196),
+                ("Juice pouch", "juice_pouch", 47199),
+            };
+            var spawned = new System.Collections.Generic.List<GrabbableObject>();
+            try
+            {
+                foreach (var (title, model, id) in kinds)
+                {
+                    Item item = Named(title);
+                    Assert.True(item != null, title);
+                    Assert.Equal((id, true, 45, 115), (item.itemId, item.isScrap, item.minValue, item.maxValue));
+                    int rarity = model == "juice_pouch" ? CartConfig.JuicePouchRarity.Value : CartConfig.BrassRarity.Value;
+                    foreach (SelectableLevel level in StartOfRound.Instance.levels.Where(l => l.spawnEnemiesAndScrap))
+                        Assert.Equal(rarity, level.spawnableScrap.Single(e => e.spawnableItem == item).rarity);
+
+                    // Spawned as the level spawns scrap: a network object, then its value for everyone.
+                    var go = Object.Instantiate(item.spawnPrefab, new Vector3(3f, 1f, -2f), Quaternion.identity, StartOfRound.Instance.elevatorTransform);
+                    var brass = go.GetComponent<BrassItem>();
+                    spawned.Add(brass);
+                    go.GetComponent<NetworkObject>().Spawn();
+                    RoundManager.Instance.SyncScrapValuesClientRpc(new NetworkObjectReference[] { go.GetComponent<NetworkObject>() }, new[] { 80 });
+                    GameHost.Tick();
+                    Assert.Equal(model, brass.ModelName);
+                    Transform shape = go.transform.Find("OriginalBrass");
+                    Assert.True(shape != null, title);
+                    Assert.Same(shape.GetComponent<MeshRenderer>(), brass.mainObjectRenderer);
+                    Assert.True(shape.GetComponent<MeshFilter>().sharedMesh.vertexCount > 0, title);
+                    Assert.Equal((80, "Value: $80"), (brass.scrapValue, go.GetComponentInChildren<ScanNodeProperties>().subText));
+                }
+            }
+            finally { CleanUp(spawned.ToArray()); }
+        }
+
+        [Fact]
+        public void BrassItemWithoutItsModelIsSkippedAlone()
+        {
+            Game.Start();
+            int items = StartOfRound.Instance.allItemsList.itemsList.Count, prefabs = NetworkManager.Singleton.NetworkConfig.Prefabs.Count;
+            BrassPrefab.Create("brass_missing", "Missing horn", 47190);
+            Assert.Equal(items, StartOfRound.Instance.allItemsList.itemsList.Count);
+            Assert.Equal(prefabs, NetworkManager.Singleton.NetworkConfig.Prefabs.Count);
+            Assert.Contains("Brass assets not found; skipping scrap registration.", Log);
+        }
+
+        // ------------------------------------------------------------------ enemy drops
+
+        private static void Land()
+        {
+            StartOfRound.Instance.StartGame();
+            GameHost.Run(2.2f);
+            Assert.True(StartOfRound.Instance.shipHasLanded);
+        }
+
+        private static void Leave()
+        {
+            StartOfRound round = StartOfRound.Instance;
+            round.EndGameServerRpc(0);
+            for (int i = 0; i < 2000 && !round.inShipPhase; i++) GameHost.Tick();
+        }
+
+        private static EnemyAI SpawnEnemy(string name, Vector3 at)
+        {
+            SelectableLevel level = StartOfRound.Instance.levels[1];
+            EnemyType type = level.Enemies.Concat(level.OutsideEnemies).Select(e => e.enemyType).First(t => t.enemyName == name);
+            NetworkObject n = RoundManager.Instance.SpawnEnemyGameObject(at, 0f, 0, type);
+            GameHost.Tick();
+            return n.GetComponent<EnemyAI>();
+        }
+
+        // A shovel hit that takes all of the enemy's health.
+        private static void Kill(EnemyAI enemy) =>
+            enemy.GetComponentInChildren<EnemyAICollisionDetect>().Hit(enemy.enemyHP, Vector3.forward, P, true);
+
+        [Fact]
+        public void DyingEnemyOnAMoonDropsALightbulbOnce()
+        {
+            Game.Start();
+            float chance = CartConfig.EnemyDropChance.Value;
+            try
+            {
+                CartConfig.EnemyDropChance.Value = 1f;
+                Land();
+                // No jet reactor is about: the level's own are taken away.
+                foreach (JetReactorItem r in RoundManager.Instance.spawnedScrapContainer.GetComponentsInChildren<JetReactorItem>())
+                    r.NetworkObject.Despawn();
+                GameHost.Tick();
+                Assert.Null(Object.FindObjectOfType<JetReactorItem>());
+                EnemyAI crawler = SpawnEnemy("Crawler", new Vector3(-30f, 0f, 5f));
+                Assert.True(crawler.enemyType.PowerLevel >= CartConfig.EnemyDropMinPower.Value);
+                int drops = EnemyDrops.Drops;
+                Kill(crawler);
+                Assert.True(crawler.isEnemyDead);
+                Assert.Equal(drops + 1, EnemyDrops.Drops);
+                GrabbableObject drop = EnemyDrops.LastDrop;
+                Assert.Same(LightbulbPrefab.BulbItem, drop.itemProperties);
+                Assert.True(drop.NetworkObject.IsSpawned);
+                Assert.Same(RoundManager.Instance.spawnedScrapContainer, drop.transform.parent);
+                Assert.True(drop.scrapValue >= 1);
+                Assert.Equal("Value: $" + drop.scrapValue, drop.GetComponentInChildren<ScanNodeProperties>().subText);
+                Assert.Equal(crawler.transform.position + Vector3.up * 0.8f, drop.transform.position);
+
+                crawler.KillEnemy();
+                Assert.Equal(drops + 1, EnemyDrops.Drops);
+            }
+            finally
+            {
+                CartConfig.EnemyDropChance.Value = chance;
+                Leave();
+            }
+        }
+
+        [Fact]
+        public void DropsNeedPowerAndChanceAndAReactorBringsGasTanks()
+        {
+            Game.Start();
+            float chance = CartConfig.EnemyDropChance.Value;
+            Item bulbs = LightbulbPrefab.BulbItem;
+            JetReactorItem reactor = null;
+            try
+            {
+                Land();
+                int drops = EnemyDrops.Drops;
+                CartConfig.EnemyDropChance.Value = 1f;
+                EnemyAI masked = SpawnEnemy("Masked", new Vector3(-30f, 0f, -5f));
+                Assert.True(masked.enemyType.PowerLevel < CartConfig.EnemyDropMinPower.Value);
+                Kill(masked);
+                CartConfig.EnemyDropChance.Value = 0f;
+                Kill(SpawnEnemy("Crawler", new Vector3(-30f, 0f, 0f)));
+                Assert.Equal(drops, EnemyDrops.Drops);
+
+                // With a jet reactor about and no lightbulbs, the drop is a gas tank.
+                CartConfig.EnemyDropChance.Value = 1f;
+                var go = Object.Instantiate(Named("Jet reactor").spawnPrefab, new Vector3(-25f, 1f, 0f), Quaternion.identity);
+                reactor = go.GetComponent<JetReactorItem>();
+                go.GetComponent<NetworkObject>().Spawn();
+                LightbulbPrefab.BulbItem = null;
+                Kill(SpawnEnemy("Crawler", new Vector3(-30f, 0f, 10f)));
+                Assert.Equal(drops + 1, EnemyDrops.Drops);
+                Assert.Same(GasTankPrefab.GasItem, EnemyDrops.LastDrop.itemProperties);
+            }
+            finally
+            {
+                LightbulbPrefab.BulbItem = bulbs;
+                CartConfig.EnemyDropChance.Value = chance;
+                if (reactor != null && reactor.NetworkObject.IsSpawned) reactor.NetworkObject.Despawn();
+                Leave();
+            }
+        }
     }
 }
