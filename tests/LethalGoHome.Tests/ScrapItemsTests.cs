@@ -31,7 +31,7 @@ namespace LethalGoHome.Tests
             return g;
         }
 
-        private static void Key(Key key)
+        private static void Tap(Key key)
         {
             Keyboard.current.Press(key);
             GameHost.Tick();
@@ -47,6 +47,10 @@ namespace LethalGoHome.Tests
             GameHost.Tick();
         }
 
+        // The scrap rarity the item has on every moon.
+        private static int Rarity(Item item) => StartOfRound.Instance.levels.Where(l => l.spawnEnemiesAndScrap)
+            .Select(l => l.spawnableScrap.Single(e => e.spawnableItem == item).rarity).Distinct().Single();
+
         // The player turns to look at the point.
         private static void LookAt(Vector3 point)
         {
@@ -60,7 +64,7 @@ namespace LethalGoHome.Tests
         private static void GrabWithE(GrabbableObject g)
         {
             LookAt(g.transform.position);
-            Key(UnityEngine.InputSystem.Key.E);
+            Tap(Key.E);
             GameHost.Run(0.3f);
         }
 
@@ -75,10 +79,12 @@ namespace LethalGoHome.Tests
             GameHost.Tick();
         }
 
+        // The last noise enemies could hear.
+        private static readonly System.Reflection.FieldInfo Noise = typeof(RoundManager).GetField("LastNoise", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
         private static (Vector3 position, float range, float loudness, int id) LastNoise
         {
-            get => ((Vector3, float, float, int))typeof(RoundManager).GetField("LastNoise", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(RoundManager.Instance);
-            set => typeof(RoundManager).GetField("LastNoise", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(RoundManager.Instance, value);
+            get => ((Vector3, float, float, int))Noise.GetValue(RoundManager.Instance);
+            set => Noise.SetValue(RoundManager.Instance, value);
         }
 
         private static double Now => NetworkManager.Singleton.ServerTime.Time;
@@ -92,8 +98,7 @@ namespace LethalGoHome.Tests
             Item item = RadioPrefab.RadioItem;
             Assert.Same(item, Named("Old radio"));
             Assert.Equal(2, RadioNetwork.Tracks.Count);
-            foreach (SelectableLevel level in StartOfRound.Instance.levels.Where(l => l.spawnEnemiesAndScrap))
-                Assert.Equal(CartConfig.RadioRarity.Value, level.spawnableScrap.Single(e => e.spawnableItem == item).rarity);
+            Assert.Equal(CartConfig.RadioRarity.Value, Rarity(item));
 
             RabbidRadio radio = Spawn<RabbidRadio>(item);
             AudioSource speaker = radio.GetComponent<AudioSource>();
@@ -106,17 +111,15 @@ namespace LethalGoHome.Tests
                 Click();
                 Assert.True(radio.playing && speaker.isPlaying);
                 Assert.Equal("Quiet_tone_A", speaker.clip.name);
-                var noise = LastNoise;
-                Assert.Equal(radio.transform.position, noise.position);
-                Assert.Equal((12f, 0.6f, 5), (noise.range, noise.loudness, noise.id));
+                Assert.Equal((radio.transform.position, 12f, 0.6f, 5), LastNoise);
 
-                Key(UnityEngine.InputSystem.Key.E);
+                Tap(Key.E);
                 Assert.Equal((1, "Quiet_tone_B"), (radio.track, speaker.clip.name));
-                Key(UnityEngine.InputSystem.Key.Q);
+                Tap(Key.Q);
                 Assert.Equal((0, "Quiet_tone_A"), (radio.track, speaker.clip.name));
-                Key(UnityEngine.InputSystem.Key.RightBracket);
+                Tap(Key.RightBracket);
                 Assert.Equal(1, radio.track);
-                Key(UnityEngine.InputSystem.Key.LeftBracket);
+                Tap(Key.LeftBracket);
                 Assert.Equal(0, radio.track);
 
                 // When the track ends the host moves on; the speaker plays where the shared clock says.
@@ -125,7 +128,7 @@ namespace LethalGoHome.Tests
                 GameHost.Run(1f);
                 Assert.Equal(Now - radio.startTime, speaker.time, 2);
 
-                Key(UnityEngine.InputSystem.Key.Backslash);
+                Tap(Key.Backslash);
                 Assert.False(radio.playing || speaker.isPlaying);
                 LastNoise = default;
                 GameHost.Run(2.5f);
@@ -178,8 +181,8 @@ namespace LethalGoHome.Tests
 
                 GrabWithE(radio);
                 P.inTerminalMenu = true;
-                Key(UnityEngine.InputSystem.Key.Backslash);
-                Key(UnityEngine.InputSystem.Key.RightBracket);
+                Tap(Key.Backslash);
+                Tap(Key.RightBracket);
                 P.inTerminalMenu = false;
                 Assert.False(radio.playing);
                 Assert.Equal(0, radio.track);
@@ -205,20 +208,19 @@ namespace LethalGoHome.Tests
         {
             Game.Start();
             string dir = Plugin.PluginDir, temp = Path.Combine(Path.GetTempPath(), "lgh-radio-" + Guid.NewGuid().ToString("N"));
+            string radioDir = Path.Combine(temp, "GameAssets", "Radio"), tsv = Path.Combine(radioDir, "tracks.tsv");
             Item radioWas = RadioPrefab.RadioItem;
             try
             {
-                Directory.CreateDirectory(Path.Combine(temp, "GameAssets", "Radio"));
+                Directory.CreateDirectory(radioDir);
                 foreach (string n in new[] { "a", "b", "c", "d", "e" })
-                    File.Copy(Path.Combine(dir, "GameAssets", "Radio", "Quiet_tone_A.ogg"), Path.Combine(temp, "GameAssets", "Radio", n + ".ogg"));
-                File.WriteAllText(Path.Combine(temp, "GameAssets", "Radio", "tracks.tsv"),
-                    "a\t2.5\nb\t0\nc\tlong\nd\ngone\t3\ne\t1e1\n");
+                    File.Copy(RadioNetwork.Tracks[0].path, Path.Combine(radioDir, n + ".ogg"));
+                File.WriteAllText(tsv, "a\t2.5\nb\t0\nc\tlong\nd\ngone\t3\ne\t1e1\n");
                 Plugin.PluginDir = temp;
                 RadioNetwork.LoadTracks();
-                Assert.Equal(new[] { ("a.ogg", 2.5), ("e.ogg", 10.0) },
-                    RadioNetwork.Tracks.Select(t => (Path.GetFileName(t.path), t.duration)));
+                Assert.Equal(new[] { ("a.ogg", 2.5), ("e.ogg", 10.0) }, RadioNetwork.Tracks.Select(t => (Path.GetFileName(t.path), t.duration)));
 
-                File.WriteAllText(Path.Combine(temp, "GameAssets", "Radio", "tracks.tsv"), "gone\t3\n");
+                File.WriteAllText(tsv, "gone\t3\n");
                 RadioPrefab.Create();
                 Assert.Empty(RadioNetwork.Tracks);
                 Assert.Same(radioWas, RadioPrefab.RadioItem);
@@ -228,9 +230,11 @@ namespace LethalGoHome.Tests
             {
                 Plugin.PluginDir = dir;
                 RadioNetwork.LoadTracks();
+                Directory.Delete(temp, true);
             }
         }
-            // ------------------------------------------------------------------ brass horns and juice pouch
+
+        // ------------------------------------------------------------------ brass horns and juice pouch
 
         [Fact]
         public void BrassHornsAndJuicePouchAreScrapWithTheirModelsAndValuesAndSpawn()
@@ -250,9 +254,7 @@ namespace LethalGoHome.Tests
                     Item item = Named(title);
                     Assert.True(item != null, title);
                     Assert.Equal((id, true, 45, 115), (item.itemId, item.isScrap, item.minValue, item.maxValue));
-                    int rarity = model == "juice_pouch" ? CartConfig.JuicePouchRarity.Value : CartConfig.BrassRarity.Value;
-                    foreach (SelectableLevel level in StartOfRound.Instance.levels.Where(l => l.spawnEnemiesAndScrap))
-                        Assert.Equal(rarity, level.spawnableScrap.Single(e => e.spawnableItem == item).rarity);
+                    Assert.Equal(model == "juice_pouch" ? CartConfig.JuicePouchRarity.Value : CartConfig.BrassRarity.Value, Rarity(item));
 
                     // Spawned as the level spawns scrap: a network object, then its value for everyone.
                     var go = Object.Instantiate(item.spawnPrefab, new Vector3(3f, 1f, -2f), Quaternion.identity, StartOfRound.Instance.elevatorTransform);
@@ -386,6 +388,169 @@ namespace LethalGoHome.Tests
                 if (reactor != null && reactor.NetworkObject.IsSpawned) reactor.NetworkObject.Despawn();
                 Leave();
             }
+        }
+
+        // ------------------------------------------------------------------ sketch circles
+
+        private static Vector3[] Points(LineRenderer line) => Enumerable.Range(0, line.positionCount).Select(line.GetPosition).ToArray();
+
+        [Fact]
+        public void LooseItemsGetSketchCirclesThatFaceTheCameraWobbleAndHideWhenHeldOrInTheCart()
+        {
+            Game.Start();
+            bool wobble = CartConfig.OutlineWobble.Value;
+            GrabbableObject robot = Spawn<GrabbableObject>(Named("Toy robot")), cart = null;
+            try
+            {
+                LookAt(robot.transform.position + Vector3.right * 0.3f);
+                SketchOutline outline = robot.GetComponent<SketchOutline>();
+                Assert.Equal(2, outline.VisibleCards);
+                LineRenderer[] lines = robot.GetComponentsInChildren<LineRenderer>();
+                Transform cam = P.gameplayCamera.transform;
+                foreach (LineRenderer line in lines)
+                {
+                    // Each circle lies across the view, around the item, a little in front of it.
+                    float depth = Vector3.Dot(line.GetPosition(0), cam.forward);
+                    Assert.All(Points(line), p => Assert.Equal(depth, Vector3.Dot(p, cam.forward), 3));
+                    Vector3 mid = Points(line).Aggregate(Vector3.zero, (a, b) => a + b) / line.positionCount;
+                    Assert.True(Vector3.Cross(mid - cam.position, robot.transform.position - cam.position).magnitude < 0.1f);
+                    Assert.True(depth < Vector3.Dot(robot.transform.position, cam.forward));
+                }
+
+                CartConfig.OutlineWobble.Value = true;
+                Vector3[] before = Points(lines[0]);
+                GameHost.Run(0.13f);
+                Assert.NotEqual(before, Points(lines[0]));
+                CartConfig.OutlineWobble.Value = false;
+                GameHost.Tick();
+                before = Points(lines[0]);
+                GameHost.Run(0.4f);
+                Assert.Equal(before, Points(lines[0]));
+
+                GrabWithE(robot);
+                Assert.Same(robot, P.currentlyHeldObjectServer);
+                Assert.Equal(0, outline.VisibleCards);
+                var go = Object.Instantiate(CartPrefab.CartItem.spawnPrefab, P.transform.position + new Vector3(0f, 0.5f, 2.2f), Quaternion.identity,
+                    StartOfRound.Instance.elevatorTransform);
+                cart = go.GetComponent<GrabbableObject>();
+                go.GetComponent<NetworkObject>().Spawn();
+                GameHost.Run(0.7f);
+                LookAt(cart.transform.position + Vector3.up * 0.5f);
+                Tap(Key.G);
+                GameHost.Run(0.3f);
+                Assert.Same(cart, robot.GetComponentInParent<ShoppingCartItem>());
+                Assert.Equal(0, outline.VisibleCards);
+
+                // Switched off, every circle goes.
+                CartConfig.SketchOutlines.Value = false;
+                GameHost.Tick();
+                Assert.Empty(Object.FindObjectsOfType<SketchOutline>());
+                Assert.All(lines, l => Assert.True(l == null));
+            }
+            finally
+            {
+                CartConfig.OutlineWobble.Value = wobble;
+                CartConfig.SketchOutlines.Value = true;
+                CleanUp(robot, cart);
+            }
+        }
+
+        [Fact]
+        public void CirclesSkipTwoHandedAndFarItemsAndComeBackWhenSwitchedOnAgain()
+        {
+            Game.Start();
+            float max = CartConfig.OutlineMaxDistance.Value;
+            GrabbableObject crate = Spawn<GrabbableObject>(Named("Big crate")), robot = Spawn<GrabbableObject>(Named("Toy robot"), 3f);
+            try
+            {
+                LookAt(robot.transform.position);
+                Assert.Null(crate.GetComponent<SketchOutline>());
+                Assert.Equal(2, robot.GetComponent<SketchOutline>().VisibleCards);
+                // The player walks away beyond the distance.
+                CartConfig.OutlineMaxDistance.Value = 5f;
+                P.TeleportPlayer(robot.transform.position + new Vector3(-6f, 0f, -1f));
+                GameHost.Tick();
+                Assert.Equal(0, robot.GetComponent<SketchOutline>().VisibleCards);
+                CartConfig.OutlineMaxDistance.Value = max;
+
+                CartConfig.SketchOutlines.Value = false;
+                GameHost.Tick();
+                Assert.Null(robot.GetComponent<SketchOutline>());
+                CartConfig.SketchOutlines.Value = true;
+                GameHost.Tick(2);
+                Assert.Equal(2, robot.GetComponent<SketchOutline>().VisibleCards);
+            }
+            finally
+            {
+                CartConfig.OutlineMaxDistance.Value = max;
+                CartConfig.SketchOutlines.Value = true;
+                CleanUp(crate, robot);
+            }
+        }
+
+        // ------------------------------------------------------------------ grab repair
+
+        [Fact]
+        public void RefusedHornThatNobodyHoldsIsLoggedAndRebuiltWithItsValue()
+        {
+            Game.Start();
+            BrassItem horn = Spawn<BrassItem>(Named("Small fanfare horn")), fresh = null;
+            try
+            {
+                RoundManager.Instance.SyncScrapValuesClientRpc(new NetworkObjectReference[] { horn.NetworkObject }, new[] { 77 });
+                // The host still believes someone holds it, though nobody does.
+                horn.heldByPlayerOnServer = true;
+                ulong id = horn.NetworkObjectId;
+                Vector3 at = horn.transform.position;
+                string name = horn.name;
+                GrabWithE(horn);
+                Assert.Null(P.currentlyHeldObjectServer);
+                Assert.Contains($"[GRAB] host will refuse {P.playerUsername}'s grab of object {id}: {name} is marked as already held (isHeld False, by enemy False, holder nobody)", Log);
+                GameHost.Run(0.4f);
+                Assert.True(horn == null);
+                Assert.Contains($"[GRAB] replaced {name} ($77), which the host would not let anyone pick up.", Log);
+                fresh = Object.FindObjectsOfType<BrassItem>().Single(b => (b.transform.position - at).sqrMagnitude < 1e-4f);
+                Assert.True(fresh.NetworkObject.IsSpawned && fresh.NetworkObjectId != id);
+                Assert.Equal((77, "brass_small", "Value: $77"), (fresh.scrapValue, fresh.ModelName, fresh.GetComponentInChildren<ScanNodeProperties>().subText));
+
+                GrabWithE(fresh);
+                Assert.Same(fresh, P.currentlyHeldObjectServer);
+            }
+            finally { CleanUp(horn, fresh); }
+        }
+
+        [Fact]
+        public void OnlyRefusedHornsThatNobodyHoldsAreRebuiltAndReportsComeOnceIn30Seconds()
+        {
+            Game.Start();
+            BrassItem horn = Spawn<BrassItem>(Named("Curled fanfare horn"));
+            GrabbableObject robot = Spawn<GrabbableObject>(Named("Toy robot"), 2.5f), gone = Spawn<GrabbableObject>(Named("Metal sheet"), 3.5f);
+            try
+            {
+                // Another grab of the horn this player holds: reported, but the horn stays.
+                GrabWithE(horn);
+                P.GrabObjectServerRpc(horn.NetworkObject);
+                GameHost.Run(0.7f);
+                Assert.Contains($"grab of object {horn.NetworkObjectId}: {horn.name} is marked as already held (isHeld True, by enemy False, holder {P.playerUsername})", Log);
+                Assert.True(horn != null && horn.NetworkObject.IsSpawned && P.currentlyHeldObjectServer == horn);
+                P.DropAllHeldItems();
+
+                // Other items are only reported, once in 30 seconds.
+                robot.heldByPlayerOnServer = true;
+                GrabWithE(robot);
+                GrabWithE(robot);
+                GameHost.Run(0.7f);
+                Assert.Single(Log.Split('\n'), l => l.Contains($"grab of object {robot.NetworkObjectId}: "));
+                Assert.True(robot != null && robot.NetworkObject.IsSpawned);
+
+                // An object gone from the spawn table.
+                NetworkObjectReference reference = gone.NetworkObject;
+                gone.NetworkObject.Despawn();
+                GameHost.Tick();
+                P.GrabObjectServerRpc(reference);
+                Assert.Contains($"grab of object {reference.NetworkObjectId}: lookup failed; no item here has that id", Log);
+            }
+            finally { CleanUp(horn, robot, gone); }
         }
     }
 }
