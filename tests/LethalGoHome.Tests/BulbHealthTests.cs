@@ -125,7 +125,7 @@ namespace LethalGoHome.Tests
             Grab<GrabbableObject>("Toy robot");   // the bulb goes into the pocket
             Assert.True(item.isPocketed);
             Assert.False(light.enabled);
-            Press(Key.Digit1);
+            Press(Key.Digit1 + System.Array.IndexOf(P.ItemSlots, item));
             Assert.True(light.enabled);
         }
 

@@ -322,6 +322,8 @@ namespace LethalGoHome.Tests
             }
             float was = CartConfig.TurbineCruiseBonus.Value;
             restore.Add(() => CartConfig.TurbineCruiseBonus.Value = was);
+            // Loose items other tests left on the ship's floor must not give either walk a burst.
+            Set(CartConfig.AutoScoop, false);
             float plain = Walk(0f), cruising = Walk(2f);
             Assert.InRange(cruising - plain, 0.8f, 1.2f);
         }
