@@ -1,6 +1,6 @@
 // Host stand-in: the mod loader's start and the game's main loop. It loads the plug-ins from their
 // built DLLs in a plug-ins folder the way the loader does, then boots the game into the round
-// scene as host, with the local player in the ship, and ticks frames. Used by example/ and the tests.
+// scene as host, with the local player in the ship, and ticks frames until the game quits. Used by example/ and the tests.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -108,14 +108,14 @@ namespace StandIn
 
         public static void Tick(int frames = 1)
         {
-            for (int i = 0; i < frames; i++) Engine.Tick();
+            for (int i = 0; i < frames && !Engine.QuitRequested; i++) Engine.Tick();
         }
 
         /// <summary>Runs frames until the game time has moved on by the given seconds.</summary>
         public static void Run(float seconds)
         {
             float end = Time.time + seconds;
-            while (Time.time < end) Engine.Tick();
+            while (Time.time < end && !Engine.QuitRequested) Engine.Tick();
         }
 
         /// <summary>The local player types a line at the ship's terminal; returns what the screen shows.</summary>

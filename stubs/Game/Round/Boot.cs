@@ -68,18 +68,27 @@ public class GameNetworkManager : MonoBehaviour
 
     void Awake() => Instance = this;
 
-    /// <summary>Runs the game's start-up through its own methods: launch option, menu, host, round scene.</summary>
+    /// <summary>
+    /// Runs the game's start-up through its own methods: launch option, menu, host, round scene.
+    /// Like the player, it chooses and clicks only when nothing else (a mod) did within 3 s.
+    /// </summary>
     public static void Boot()
     {
         var pre = new GameObject("PreInitScene").AddComponent<PreInitSceneScript>();
-        Engine.Tick();
-        pre.ChooseLaunchOption(false);
+        if (!TickUntil(() => FindObjectOfType<MenuManager>() != null)) pre.ChooseLaunchOption(false);
         Engine.Tick();
         var menu = FindObjectOfType<MenuManager>();
+        if (TickUntil(() => Instance.isHostingGame)) return;
         menu.ClickHostButton();
         Engine.Tick();
         menu.ConfirmHostButton();
         Engine.Tick();
+    }
+
+    static bool TickUntil(System.Func<bool> done)
+    {
+        for (float end = Time.time + 3f; !done() && Time.time < end;) Engine.Tick();
+        return done();
     }
 
     public void StartHost()
