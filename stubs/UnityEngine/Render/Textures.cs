@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Runtime.InteropServices;
 using System.Text;
 
 namespace UnityEngine
@@ -50,8 +51,8 @@ namespace UnityEngine
 
         internal void Fill(Color32 color, int x0, int y0, int w, int h)
         {
-            for (int y = Math.Max(0, y0); y < Math.Min(height, y0 + h); y++)
-                for (int x = Math.Max(0, x0); x < Math.Min(width, x0 + w); x++) pixels[y * width + x] = color;
+            int from = Math.Max(0, x0), count = Math.Min(width, x0 + w) - from;
+            for (int y = Math.Max(0, y0); y < Math.Min(height, y0 + h) && count > 0; y++) Array.Fill(pixels, color, y * width + from, count);
         }
 
         internal void Replace(int w, int h, Color32[] colors) { width = w; height = h; pixels = colors; }
@@ -273,16 +274,17 @@ namespace UnityEngine
                     int r = s % 2 == 1 ? i : s - i;
                     zigzag[k++] = r * 8 + s - r;
                 }
-            var planes = new float[3][];
-            for (int c = 0; c < 3; c++) planes[c] = new float[w * h];
-            for (int y = 0; y < h; y++)
-                for (int x = 0; x < w; x++)
-                {
-                    Color32 p = px[(h - 1 - y) * w + x];
-                    planes[0][y * w + x] = 0.299f * p.r + 0.587f * p.g + 0.114f * p.b - 128f;
-                    planes[1][y * w + x] = -0.1687f * p.r - 0.3313f * p.g + 0.5f * p.b;
-                    planes[2][y * w + x] = 0.5f * p.r - 0.4187f * p.g - 0.0813f * p.b;
-                }
+            // A blank picture (one colour, as every screen capture here) is all flat blocks of that colour: no pixel to read.
+            Span<int> raw = MemoryMarshal.Cast<Color32, int>(px.AsSpan());
+            bool blank = raw.Length > 0 && raw.IndexOfAnyExcept(raw[0]) < 0;
+            // Y, Cb and Cr of the pixel at (x, y), y counted from the top.
+            float Plane(int c, int x, int y)
+            {
+                Color32 p = px[(h - 1 - y) * w + x];
+                return c == 0 ? 0.299f * p.r + 0.587f * p.g + 0.114f * p.b - 128f
+                    : c == 1 ? -0.1687f * p.r - 0.3313f * p.g + 0.5f * p.b
+                    : 0.5f * p.r - 0.4187f * p.g - 0.0813f * p.b;
+            }
             var lastDc = new int[3];
             float[] block = new float[64], rows = new float[64];
             var coef = new int[64];
@@ -290,15 +292,26 @@ namespace UnityEngine
                 for (int bx = 0; bx < w; bx += 8)
                     for (int c = 0; c < 3; c++)
                     {
-                        for (int i = 0; i < 64; i++) block[i] = planes[c][Math.Min(by + i / 8, h - 1) * w + Math.Min(bx + i % 8, w - 1)];
-                        Pass(block, rows);
-                        Pass(rows, block);
-                        for (int k = 0; k < 64; k++) coef[k] = Math.Clamp((int)Math.Round(block[zigzag[k]] / q), -1023, 1023);
+                        bool flat = blank;
+                        if (blank) block[0] = Plane(c, 0, 0);
+                        else
+                        {
+                            for (int i = 0; i < 64; i++) block[i] = Plane(c, Math.Min(bx + i % 8, w - 1), Math.Min(by + i / 8, h - 1));
+                            flat = Array.TrueForAll(block, v => v == block[0]);
+                        }
+                        // A flat block has only its DC term, 8 times its value.
+                        if (flat) { Array.Clear(coef); coef[0] = Math.Clamp((int)Math.Round(block[0] * 8f / q), -1023, 1023); }
+                        else
+                        {
+                            Pass(block, rows);
+                            Pass(rows, block);
+                            for (int k = 0; k < 64; k++) coef[k] = Math.Clamp((int)Math.Round(block[zigzag[k]] / q), -1023, 1023);
+                        }
                         int diff = coef[0] - lastDc[c];
                         lastDc[c] = coef[0];
                         Put(Size(diff), 4); PutValue(diff);
-                        int run = 0;
-                        for (int k = 1; k < 64; k++)
+                        int run = flat ? 63 : 0;
+                        for (int k = 1; k < 64 && !flat; k++)
                         {
                             if (coef[k] == 0) { run++; continue; }
                             for (; run > 15; run -= 16) Put(acCode[0xF0], 8);
