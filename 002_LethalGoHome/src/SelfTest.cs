@@ -63,6 +63,7 @@ namespace LethalGoHome
             // Clients and a disabled test return here, so only the server runs the routine.
             if (!Enabled || NetworkManager.Singleton == null || !NetworkManager.Singleton.IsServer)
                 return;
+            ShoppingCartItem.ScoopShipItemsForTest = true;
             StartOfRound.Instance.StartCoroutine(CartConfig.ItemBench.Value ? ItemBench() : Run());
         }
 
