@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using GameNetcodeStuff;
@@ -559,18 +558,11 @@ public class CartWorldTests
     [Fact]
     public void WavFilesReplaceTheGeneratedSoundsAtStart()
     {
-        string bin = AppContext.BaseDirectory, dir = Path.Combine(Path.GetTempPath(), "lgh-wav-" + Guid.NewGuid().ToString("N"));
+        string dir = Path.Combine(Path.GetTempPath(), "lgh-wav-" + Guid.NewGuid().ToString("N"));
         string plugins = Path.Combine(dir, "plugins"), audio = Path.Combine(plugins, "GameAssets", "Audio");
         try
         {
-            foreach (string f in Directory.GetFiles(Path.Combine(bin, "GameAssets"), "*", SearchOption.AllDirectories).Concat(
-                         "Example.dll Example.runtimeconfig.json Example.deps.json LethalGoHome.dll LethalGoHomeInput.dll Stubs.dll 0Harmony.dll"
-                             .Split(' ').Select(n => Path.Combine(bin, n))))
-            {
-                string to = Path.Combine(plugins, Path.GetRelativePath(bin, f));
-                Directory.CreateDirectory(Path.GetDirectoryName(to));
-                File.Copy(f, to);
-            }
+            Game.CopyPlugins(plugins);
             File.WriteAllBytes(Path.Combine(plugins, "boost.wav"), Wav(1, 1, 16, 400));
             File.WriteAllBytes(Path.Combine(audio, "boost.wav"), Wav(1, 1, 16, 400));
             File.WriteAllBytes(Path.Combine(audio, "hop.wav"), Wav(3, 2, 32, 800));
@@ -579,15 +571,7 @@ public class CartWorldTests
             byte[] cut = Wav(1, 1, 16, 400);
             File.WriteAllBytes(Path.Combine(plugins, "ram.wav"), cut.Take(12).Concat(new byte[24]).Concat(cut.Skip(12).Take(16)).ToArray());
 
-            var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
-            start.ArgumentList.Add(Path.Combine(plugins, "Example.dll"));
-            start.ArgumentList.Add(Path.Combine(dir, "game"));
-            using (Process child = Process.Start(start))
-            {
-                child.StandardInput.Close();
-                child.StandardOutput.ReadToEnd();
-                if (!child.WaitForExit(60000)) child.Kill(true);
-            }
+            Game.RunExample(plugins, Path.Combine(dir, "game"), "", 60000);
             string[] log = File.ReadAllLines(Path.Combine(dir, "game", "BepInEx", "LogOutput.log"));
             string Line(string part) => log.FirstOrDefault(l => l.Contains(part)) ?? "";
             Assert.NotEmpty(Line("GONEHome 1.21.43 loaded"));

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -91,18 +90,11 @@ namespace LethalGoHome.Tests
                 Directory.CreateDirectory(Path.Combine(root, "BepInEx", "cache"));
                 File.WriteAllText(Path.Combine(root, "BepInEx", "cache", "LethalGoHome.nodebug"),
                     "[Debug]\nCollectorPreview = true\nRabbidAvatarProbe = true\n");
-                var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-                start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Example.dll"));
-                start.ArgumentList.Add(root);
-                using Process child = Process.Start(start);
-                var output = child.StandardOutput.ReadToEndAsync();
-                var errors = child.StandardError.ReadToEndAsync();
                 // Each line typed at the terminal runs 5 frames: 100 lines are a little over 8 s of play.
-                child.StandardInput.Write(new string('\n', 100));
-                child.StandardInput.Close();
-                Assert.True(child.WaitForExit(120000), "the game did not end");
+                Game.Child child = Game.RunExample(AppContext.BaseDirectory, root, new string('\n', 100), 120000);
+                Assert.True(child.Exited, "the game did not end");
                 string log = File.ReadAllText(Path.Combine(root, "BepInEx", "LogOutput.log"));
-                Assert.True(child.ExitCode == 0, errors.Result);
+                Assert.True(child.ExitCode == 0, child.Errors);
                 Assert.Contains("Rabbid humanoid probe: valid=True, human=True.", log);
                 Assert.Contains("Collector preview loaded: 2 skinned meshes, 53 bones, 3 clips.", log);
                 // The preview cycles its clips with their music.

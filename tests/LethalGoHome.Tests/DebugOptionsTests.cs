@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -245,33 +244,15 @@ namespace LethalGoHome.Tests
 
         static Lazy<Task<Child>> Start(string debug, int lines) => new Lazy<Task<Child>>(() => Task.Run(() =>
         {
-            string bin = AppContext.BaseDirectory;
             var run = new Child { Dir = Path.Combine(Path.GetTempPath(), "lgh-i20-" + Guid.NewGuid().ToString("N")) };
             // The plug-ins get their own folder: the self-test writes its shots beside them.
             run.Plugins = run.File("plugins");
-            foreach (string f in new[] { "Example.dll", "Example.runtimeconfig.json", "Example.deps.json",
-                         "LethalGoHome.dll", "LethalGoHomeInput.dll", "Stubs.dll", "0Harmony.dll" }
-                         .Concat(Directory.GetFiles(Path.Combine(bin, "GameAssets"), "*", SearchOption.AllDirectories)))
-            {
-                string from = Path.Combine(bin, f), to = Path.Combine(run.Plugins, Path.GetRelativePath(bin, from));
-                Directory.CreateDirectory(Path.GetDirectoryName(to));
-                System.IO.File.Copy(from, to);
-            }
+            Game.CopyPlugins(run.Plugins);
             Directory.CreateDirectory(run.File("game", "BepInEx", "cache"));
             System.IO.File.WriteAllText(run.File("game", "BepInEx", "cache", "LethalGoHome.nodebug"), "[Debug]\n" + debug);
 
-            var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
-            start.ArgumentList.Add(Path.Combine(run.Plugins, "Example.dll"));
-            start.ArgumentList.Add(run.File("game"));
-            start.Environment["DOTNET_STARTUP_HOOKS"] = typeof(DebugStartTests).Assembly.Location;   // StartupHook below
-            using (Process child = Process.Start(start))
-            {
-                var output = child.StandardOutput.ReadToEndAsync();
-                child.StandardInput.Write(new string('\n', lines));
-                child.StandardInput.Close();
-                if (!child.WaitForExit(150000)) child.Kill(true);
-                run.Output = output.Result;
-            }
+            run.Output = Game.RunExample(run.Plugins, run.File("game"), new string('\n', lines), 150000,
+                typeof(DebugStartTests).Assembly.Location).Output;   // StartupHook below
             run.Read = Regex.Matches(run.Output, "^> $", RegexOptions.Multiline).Count;
             run.Log = System.IO.File.ReadAllText(run.File("game", "BepInEx", "LogOutput.log"));
             return run;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
@@ -147,33 +146,13 @@ namespace LethalGoHome.Tests
 
         private static readonly Lazy<Child> Started = new Lazy<Child>(() =>
         {
-            string bin = AppContext.BaseDirectory;
             string dir = Path.Combine(Path.GetTempPath(), "lgh-child-" + Guid.NewGuid().ToString("N"));
             var run = new Child { Plugins = Path.Combine(dir, "plugins"), Root = Path.Combine(dir, "game") };
-            Directory.CreateDirectory(run.Plugins);
-            foreach (string f in new[] { "Example.dll", "Example.runtimeconfig.json", "Example.deps.json",
-                         "LethalGoHome.dll", "LethalGoHomeInput.dll", "Stubs.dll", "0Harmony.dll" })
-                File.Copy(Path.Combine(bin, f), Path.Combine(run.Plugins, f));
-            foreach (string f in Directory.GetFiles(Path.Combine(bin, "GameAssets"), "*", SearchOption.AllDirectories))
-            {
-                string to = Path.Combine(run.Plugins, Path.GetRelativePath(bin, f));
-                Directory.CreateDirectory(Path.GetDirectoryName(to));
-                File.Copy(f, to);
-            }
+            Game.CopyPlugins(run.Plugins);
             File.WriteAllBytes(Path.Combine(run.Plugins, "Rabbid.png"), Suit);
             Directory.CreateDirectory(Path.Combine(run.Root, "BepInEx", "cache"));
             File.WriteAllText(Path.Combine(run.Root, "BepInEx", "cache", "LethalGoHome.nodebug"), NoDebug);
-
-            var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
-            start.ArgumentList.Add(Path.Combine(run.Plugins, "Example.dll"));
-            start.ArgumentList.Add(run.Root);
-            using (Process child = Process.Start(start))
-            {
-                child.StandardInput.Close();
-                var output = child.StandardOutput.ReadToEndAsync();
-                if (!child.WaitForExit(60000)) child.Kill(true);
-                run.Output = output.Result;
-            }
+            run.Output = Game.RunExample(run.Plugins, run.Root, "", 60000).Output;
             return run;
         });
     }
