@@ -368,44 +368,41 @@ internal static class RadioNetwork
         if (radio == null) return;
 
         // Any client may ask for a sync; the reply goes only to that sender.
-        if (op == Sync) { SendState(radio, sender); return; }
+        if (op == Sync) { SendState(radio, sender, radio.playing, radio.track, radio.startTime); return; }
         // A client cannot control someone else's radio.
         if (n.OwnerClientId != sender || !radio.heldByPlayerOnServer) return;
 
+        bool on = radio.playing;
+        int index = radio.track;
         if (op == Toggle)
-        {
-            radio.playing = !radio.playing;
-            // Any toggle resets the start time, so switching back on restarts the track from 0.
-            radio.startTime = manager.ServerTime.Time;
-        }
+            on = !on;
         else if (op == Next || op == Previous)
-        {
             // Adding Count-1 steps back without going negative, e.g. track 0 of 5 becomes (0+4)%5
             // = 4.
-            radio.track = (radio.track + (op == Next ? 1 : Tracks.Count - 1)) % Tracks.Count;
-            radio.startTime = manager.ServerTime.Time;
-        }
+            index = (index + (op == Next ? 1 : Tracks.Count - 1)) % Tracks.Count;
         else return;
-        Broadcast(radio);
+        Broadcast(radio, on, index);
     }
 
     internal static void AdvanceOnServer(RabbidRadio radio)
     {
         if (Tracks.Count == 0) return;
         // After the last track it wraps to track 0.
-        radio.track = (radio.track + 1) % Tracks.Count;
-        radio.startTime = NetworkManager.Singleton.ServerTime.Time;
-        Broadcast(radio);
+        Broadcast(radio, radio.playing, (radio.track + 1) % Tracks.Count);
     }
 
-    private static void Broadcast(RabbidRadio radio)
+    // The server's own radio takes the new state through Apply in the host's OnState, as every
+    // client's does, so the host's tip sees the change too.
+    private static void Broadcast(RabbidRadio radio, bool on, int index)
     {
+        // Any change resets the start time, so switching back on restarts the track from 0.
+        double started = NetworkManager.Singleton.ServerTime.Time;
         // Includes the host's own id; SendState delivers that one locally.
         foreach (ulong client in NetworkManager.Singleton.ConnectedClientsIds)
-            SendState(radio, client);
+            SendState(radio, client, on, index, started);
     }
 
-    private static void SendState(RabbidRadio radio, ulong client)
+    private static void SendState(RabbidRadio radio, ulong client, bool on, int index, double started)
     {
         NetworkManager manager = NetworkManager.Singleton;
         using (var w = new FastBufferWriter(64, Allocator.Temp))
@@ -414,9 +411,9 @@ internal static class RadioNetwork
             // in OnState.
             ulong id = radio.NetworkObjectId;
             w.WriteValueSafe(id);
-            w.WriteValueSafe(radio.playing);
-            w.WriteValueSafe(radio.track);
-            w.WriteValueSafe(radio.startTime);
+            w.WriteValueSafe(on);
+            w.WriteValueSafe(index);
+            w.WriteValueSafe(started);
             if (client == manager.LocalClientId)
                 using (var copy = new FastBufferReader(w, Allocator.Temp))
                     OnState(NetworkManager.ServerClientId, copy);

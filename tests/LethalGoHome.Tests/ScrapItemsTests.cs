@@ -92,7 +92,7 @@ namespace LethalGoHome.Tests
         // ------------------------------------------------------------------ old radio
 
         [Fact]
-        public void OldRadioIsScrapThatPlaysChangesTracksInStepAndMakesNoise()
+        public void OldRadioIsScrapThatPlaysChangesTracksInStepTellsTheHolderAndMakesNoise()
         {
             Game.Start();
             Item item = RadioPrefab.RadioItem;
@@ -112,9 +112,12 @@ namespace LethalGoHome.Tests
                 Assert.True(radio.playing && speaker.isPlaying);
                 Assert.Equal("Quiet_tone_A", speaker.clip.name);
                 Assert.Equal((radio.transform.position, 12f, 0.6f, 5), LastNoise);
+                // The host holding it is told the track, as a client would be.
+                Assert.Equal(("Old radio", "Quiet tone A"), (HUDManager.Instance.tipsPanelHeader.text, HUDManager.Instance.tipsPanelBody.text));
 
                 Tap(Key.E);
                 Assert.Equal((1, "Quiet_tone_B"), (radio.track, speaker.clip.name));
+                Assert.Equal("Quiet tone B", HUDManager.Instance.tipsPanelBody.text);
                 Tap(Key.Q);
                 Assert.Equal((0, "Quiet_tone_A"), (radio.track, speaker.clip.name));
                 Tap(Key.RightBracket);
