@@ -12,8 +12,8 @@ internal static partial class SelfTest
 {
     /// <summary>
     /// The full self-test on the host: ship checks first (handling, carrying, loading, radio, bulb
-    /// health), then the moon, whose checks expect the bulb state that BulbHealthTest leaves, then
-    /// the departure, and the summary last.
+    /// health), then the jet reactor fitted to the cart, then the moon, whose checks expect the bulb
+    /// state that BulbHealthTest leaves, then the departure, and the summary last.
     /// </summary>
     private static IEnumerator Run()
     {
@@ -45,6 +45,17 @@ internal static partial class SelfTest
         yield return LoadingRulesTest(p, cart, floor, dir, yaw);
         yield return RadioTest(items, p, floor, dir, yaw);
         yield return BulbHealthTest(items, p, floor, dir, yaw);
+        // The moon's jet, turbine and Collector checks push a cart with a jet reactor and gas: one
+        // is held, aimed at the cart and dropped, as a player fits it, then its gas is filled.
+        Vector3 inward = Flat(bounds.center - cart.transform.position).normalized;
+        GrabbableObject reactor = Spawn(ReactorPrefab.ReactorItem.spawnPrefab, cart.transform.position + inward * 1.3f, yaw);
+        p.TeleportPlayer(cart.transform.position + inward * 2.6f + Vector3.up * 0.05f, true, Quaternion.LookRotation(-inward).eulerAngles.y);
+        yield return new WaitForSeconds(1f);
+        yield return GrabAt(p, reactor, reactor.transform.position);
+        Aim(p, cart.transform.position);
+        p.DiscardHeldObject();
+        yield return new WaitForSeconds(ReactorInstaller.Duration + 0.5f);
+        CartNetwork.RequestSetGas(cart, 3);
         yield return MoonTest(p, cart);
         yield return DepartureAndDineTest(p);
         yield return Finish();

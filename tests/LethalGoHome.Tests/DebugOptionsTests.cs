@@ -304,13 +304,12 @@ namespace LethalGoHome.Tests
         });
 
         // The checks that fail only because the stand-in lacks the game's content (the radio's 34
-        // songs, the bulb glyph, the ring texture, the Dine moon), or because the routine never fits
-        // a jet reactor on its cart.
+        // songs of over 10 s, the bulb glyph, the ring texture, the Dine moon).
         static readonly string[] KnownFails =
         {
             "radio has its 34 tracks", "radio switches on with [LMB] and plays a track", "[E] changes to the next track",
             "[Q] goes back a track", "HUD bulbs stand upright (round glass on top)", "sketch loop cards are see-through around the loop",
-            "Dine tests", "jet flame shows on the moon", "the pushed turbine cart stays on the ground", "Collector works with the jet turbine cart",
+            "Dine tests",
         };
 
         [Fact]
