@@ -417,6 +417,31 @@ namespace LethalGoHome.Tests
             }
         }
 
+        [Fact]
+        public void TheFailureSlumpsTheBodyForwardOverTheSpine()
+        {
+            Progress(true, 5, installed: true);
+            int deathsWere = StartOfRound.Instance.gameStats.deaths;
+            Transform spine = P.thisPlayerModel.bones.Single(b => b.name == "spine.001");
+            float Bend() => Vector3.Angle(P.transform.up, spine.up) * Mathf.Sign(Vector3.Dot(spine.up, P.transform.forward));   // forward is positive
+            try
+            {
+                P.health = 33;
+                GameHost.Run(Grace);
+                Assert.Equal(0f, Bend(), 1);
+                Hit(10);
+                GameHost.Run(0.6f);
+                Assert.Equal(50f, Bend(), 1);
+            }
+            finally
+            {
+                if (!P.isPlayerDead) GameHost.Run(5f);
+                foreach (var mimic in Object.FindObjectsOfType<AngryBulbMimic>()) mimic.GetComponent<MaskedPlayerEnemy>().NetworkObject.Despawn();
+                StartOfRound.Instance.ReviveDeadPlayers();
+                StartOfRound.Instance.gameStats.deaths = deathsWere;
+            }
+        }
+
         [Theory]
         [InlineData(34, 100, 80, 0, 0)]     // a spare bulb takes the whole hit
         [InlineData(20, 100, 5, 0, 0)]      // so does part of one

@@ -224,6 +224,21 @@ namespace LethalGoHome.Tests
         }
 
         [Fact]
+        public void PushingPutsThePushersHandsOnTheHandleAndLettingGoDropsThem()
+        {
+            Transform Hand(string side) => P.thisPlayerModel.bones.Single(b => b.name == "hand." + side);
+            float Off(string side, float x) =>
+                Vector3.Distance(Hand(side).position, cart.transform.TransformPoint(new Vector3(x, CartPrefab.HandleY, CartPrefab.HandleZ)));
+            Push();
+            K.Press(Key.W);
+            Tick(30);
+            Assert.True(Off("L", -0.30f) < 0.02f && Off("R", 0.30f) < 0.02f, $"hands {Off("L", -0.30f)} and {Off("R", 0.30f)} m off the grips");
+            Tap(Key.G);
+            Assert.True(Off("L", -0.30f) > 0.3f && Off("R", 0.30f) > 0.3f);
+            Assert.DoesNotContain("Cart poses: could not find", System.IO.File.ReadAllText(Game.File("BepInEx", "LogOutput.log")));
+        }
+
+        [Fact]
         public void HoldingLeftClickWhileRollingChargesAndReleaseBoosts()
         {
             Push();

@@ -1,6 +1,7 @@
 // Game stand-in: the player (GameNetcodeStuff.PlayerControllerB). A plain stand-in, not the game.
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Unity.Netcode;
 using UnityEngine;
@@ -68,6 +69,7 @@ namespace GameNetcodeStuff
             GameObject model = Part(go.transform, "ScavengerModel", Vector3.zero);
             p.playerBodyAnimator = model.AddComponent<Animator>();
             p.thisPlayerModel = model.AddComponent<SkinnedMeshRenderer>();
+            p.thisPlayerModel.bones = Skeleton(model.transform);
             p.thisPlayerModelLOD1 = Part(model.transform, "LOD1", Vector3.zero).AddComponent<SkinnedMeshRenderer>();
             p.thisPlayerModelLOD2 = Part(model.transform, "LOD2", Vector3.zero).AddComponent<SkinnedMeshRenderer>();
             p.thisPlayerModelArms = Part(cam.transform, "ScavengerModelArms", Vector3.zero).AddComponent<SkinnedMeshRenderer>();
@@ -82,6 +84,31 @@ namespace GameNetcodeStuff
             go.transform.SetParent(parent, false);
             go.transform.localPosition = at;
             return go;
+        }
+
+        /// <summary>
+        /// The model's bones in their rest layout (no bone turned): spine, chest and head up the middle,
+        /// and from each shoulder an arm (upper, lower, hand) hanging down.
+        /// </summary>
+        static Transform[] Skeleton(Transform model)
+        {
+            Transform spine = Part(model, "spine.001", new Vector3(0f, 1.1f, 0f)).transform;
+            Transform chest = Part(spine, "spine.003", new Vector3(0f, 0.45f, 0f)).transform;
+            var bones = new List<Transform> { spine, chest, Part(chest, "spine.004", new Vector3(0f, 0.45f, 0f)).transform };
+            foreach (string side in new[] { "L", "R" })
+            {
+                Transform upper = Part(chest, "arm." + side + "_upper", new Vector3(side == "L" ? -0.22f : 0.22f, 0.3f, 0f)).transform;
+                Transform lower = Part(upper, "arm." + side + "_lower", new Vector3(0f, -0.35f, 0f)).transform;
+                bones.AddRange(new[] { upper, lower, Part(lower, "hand." + side, new Vector3(0f, -0.3f, 0f)).transform });
+            }
+            return bones.ToArray();
+        }
+
+        /// <summary>The body's animation: no clips play, so each frame the bones go back to the rest layout; poses set later in the frame land on top.</summary>
+        void LateUpdate()
+        {
+            if (thisPlayerModel == null) return;
+            foreach (Transform bone in thisPlayerModel.bones) if (bone != null) bone.localRotation = Quaternion.identity;
         }
 
         // ------------------------------------------------------------------ input
