@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using GameNetcodeStuff;
 using LethalGoHome;
 using StandIn;
@@ -89,13 +91,19 @@ namespace LethalGoHome.Tests
         private static T Grab<T>(string itemName) where T : GrabbableObject
         {
             T item = Spawn<T>(itemName);
-            Vector3 eye = P.gameplayCamera.transform.position, to = item.transform.position - eye;
-            P.cameraUp = Mathf.Atan2(-to.y, new Vector2(to.x, to.z).magnitude) * Mathf.Rad2Deg;
-            GameHost.Tick(1);
+            LookAt(item.transform.position);
             Press(Key.E);
             Assert.True(item.isHeld, itemName + " is held");
             P.cameraUp = 0f;
             return item;
+        }
+
+        /// <summary>The player looks up or down at a point straight ahead.</summary>
+        private static void LookAt(Vector3 point)
+        {
+            Vector3 to = point - P.gameplayCamera.transform.position;
+            P.cameraUp = Mathf.Atan2(-to.y, new Vector2(to.x, to.z).magnitude) * Mathf.Rad2Deg;
+            GameHost.Tick(1);
         }
 
         private static void Press(Key key)
@@ -439,6 +447,44 @@ namespace LethalGoHome.Tests
                 foreach (var mimic in Object.FindObjectsOfType<AngryBulbMimic>()) mimic.GetComponent<MaskedPlayerEnemy>().NetworkObject.Despawn();
                 StartOfRound.Instance.ReviveDeadPlayers();
                 StartOfRound.Instance.gameStats.deaths = deathsWere;
+            }
+        }
+
+        [Fact]
+        public void AFittedCartsGasAndAUsedBulbInTheShipAreThereAgainAfterARestart()
+        {
+            Progress(true, 5, installed: true);
+            var stats = StartOfRound.Instance.gameStats;
+            int daysWere = stats.daysSpent, deathsWere = stats.deaths;
+            string plugins = Path.Combine(Path.GetTempPath(), "lgh-restart-" + Guid.NewGuid().ToString("N"));
+            LightbulbItem bulb = Grab<LightbulbItem>("Lightbulb");
+            Use();
+            Press(Key.G);   // put down in the ship, used
+            JetReactorItem reactor = Grab<JetReactorItem>("Jet reactor");
+            ShoppingCartItem cart = Spawn<ShoppingCartItem>("Shopping cart");
+            cart.isInShipRoom = true;   // set by hand, as the terminal's delivery does
+            try
+            {
+                LookAt(cart.transform.position);
+                Press(Key.G);   // bolts the reactor on
+                GameHost.Run(1.6f);
+                Assert.Same(reactor, cart.Reactor);
+                reactor.Gas = 2;
+                Land();
+                Leave(daysWere, deathsWere);   // back in orbit, the game saves
+
+                // The next start of the game on this game folder: the reactor's saved data is its gas, a bulb's 1 once used.
+                Game.CopyPlugins(plugins);
+                string output = Game.RunExample(plugins, Game.Root, new string('\n', 100), 120000, typeof(BulbHealthTests).Assembly.Location).Output;
+                string seen = Regex.Match(output, @"^\[SEEN\].*$", RegexOptions.Multiline).Value;
+                Assert.Contains("Shopping cart ($", seen);
+                Assert.Matches(@"Jet reactor \(\$\d+, saves 2\)", seen);
+                Assert.Matches(@"Lightbulb \(\$\d+, saves 1\)", seen);
+            }
+            finally
+            {
+                foreach (GrabbableObject g in new GrabbableObject[] { bulb, reactor, cart }) if (g != null) g.NetworkObject.Despawn();
+                if (Directory.Exists(plugins)) Directory.Delete(plugins, true);
             }
         }
 

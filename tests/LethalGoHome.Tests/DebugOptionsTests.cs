@@ -366,8 +366,9 @@ namespace LethalGoHome.Tests
 }
 
 /// <summary>
-/// Loaded into the child games above through DOTNET_STARTUP_HOOKS: 6 s after the round scene is up
-/// it prints what a look around shows: the screen, and the networked things lying in the ship.
+/// Loaded into child games (the ones above, and BulbHealthTests') through DOTNET_STARTUP_HOOKS: 6 s after the round scene is up
+/// it prints what a look around shows: the screen, and the networked things lying in the ship
+/// (with the data of the items that keep some in the save).
 /// </summary>
 internal static class StartupHook
 {
@@ -381,7 +382,8 @@ internal static class StartupHook
             at = float.MaxValue;
             Bounds ship = StartOfRound.Instance.shipInnerRoomBounds.bounds;
             var things = Object.FindObjectsOfType<NetworkObject>().Where(o => ship.Contains(o.transform.position))
-                .Select(o => o.GetComponent<GrabbableObject>() is GrabbableObject g ? $"{g.itemProperties.itemName} (${g.scrapValue})" : o.name);
+                .Select(o => o.GetComponent<GrabbableObject>() is GrabbableObject g
+                    ? $"{g.itemProperties.itemName} (${g.scrapValue}{(g.itemProperties.saveItemVariable ? ", saves " + g.GetItemDataToSave() : "")})" : o.name);
             Console.WriteLine($"[SEEN] screen {Screen.width}x{Screen.height} {Screen.fullScreenMode}; in the ship: {string.Join(", ", things)}");
         };
     }

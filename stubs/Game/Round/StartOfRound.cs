@@ -54,6 +54,7 @@ public class StartOfRound : NetworkBehaviour
     {
         inShipPhase = true;
         SetDoors(true);
+        if (IsServer) LoadShipItems();
     }
 
     void SetDoors(bool closed)
@@ -107,6 +108,42 @@ public class StartOfRound : NetworkBehaviour
         ReviveDeadPlayers();
         inShipPhase = true;
         shipIsLeaving = false;
+        SaveShipItems();
+    }
+
+    /// <summary>An item kept in the save: which (by its item's name), where, its value and, where its item saves one, its data.</summary>
+    sealed record SavedItem(string Item, float X, float Y, float Z, int Value, int Data);
+
+    const string ShipItemsKey = "ShipItems";
+
+    /// <summary>Back in orbit the game saves: the items in the ship room go into the save file.</summary>
+    void SaveShipItems()
+    {
+        var saved = new List<SavedItem>();
+        foreach (GrabbableObject g in FindObjectsOfType<GrabbableObject>())
+        {
+            if (!g.isInShipRoom || g.itemProperties == null || !allItemsList.itemsList.Contains(g.itemProperties)) continue;
+            Vector3 at = g.transform.position;
+            saved.Add(new SavedItem(g.itemProperties.itemName, at.x, at.y, at.z, g.scrapValue, g.itemProperties.saveItemVariable ? g.GetItemDataToSave() : 0));
+        }
+        ES3.Save(ShipItemsKey, saved, GameNetworkManager.Instance.currentSaveFileName);
+    }
+
+    /// <summary>The round's start on the host: the items the save keeps in the ship are spawned there again.</summary>
+    void LoadShipItems()
+    {
+        foreach (SavedItem s in ES3.Load(ShipItemsKey, GameNetworkManager.Instance.currentSaveFileName, new List<SavedItem>()))
+        {
+            Item item = allItemsList.itemsList.Find(i => i.itemName == s.Item);
+            if (item == null || item.spawnPrefab == null) continue;
+            GameObject go = Instantiate(item.spawnPrefab, new Vector3(s.X, s.Y, s.Z), Quaternion.identity, elevatorTransform);
+            var grab = go.GetComponent<GrabbableObject>();
+            grab.fallTime = 0f;
+            grab.isInElevator = grab.isInShipRoom = grab.scrapPersistedThroughRounds = true;
+            go.GetComponent<NetworkObject>().Spawn();
+            grab.SetScrapValue(s.Value);
+            if (item.saveItemVariable) grab.LoadItemSaveData(s.Data);
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
