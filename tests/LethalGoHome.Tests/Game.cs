@@ -36,12 +36,13 @@ namespace LethalGoHome.Tests
             public int ExitCode;
         }
 
-        /// <summary>Copies what a start needs (the example, the plug-ins and their GameAssets) into a plug-ins folder.</summary>
+        /// <summary>Copies what a start needs (the example, the plug-ins, the stand-ins with their packages, and the GameAssets) into a plug-ins folder.</summary>
         public static void CopyPlugins(string plugins)
         {
             string bin = AppContext.BaseDirectory;
             foreach (string from in new[] { "Example.dll", "Example.runtimeconfig.json", "Example.deps.json",
-                         "LethalGoHome.dll", "LethalGoHomeInput.dll", "Stubs.dll", "0Harmony.dll" }
+                         "LethalGoHome.dll", "LethalGoHomeInput.dll", "Stubs.dll", "0Harmony.dll",
+                         "StbImageSharp.dll", "StbImageWriteSharp.dll", "NVorbis.dll" }
                          .Select(f => Path.Combine(bin, f))
                          .Concat(Directory.GetFiles(Path.Combine(bin, "GameAssets"), "*", SearchOption.AllDirectories)))
             {

@@ -159,6 +159,11 @@ namespace LethalGoHome.Tests
                 GameHost.Run(0.2f);
                 Assert.True(speaker.isPlaying);
                 Assert.Equal("Quiet_tone_B", speaker.clip.name);
+                // The clip carries the track's decoded sound: 3 s of mono at 22,050 Hz, not silence.
+                var sound = new float[speaker.clip.samples];
+                Assert.True(speaker.clip.GetData(sound, 0));
+                Assert.Equal((66150, 1, 22050), (sound.Length, speaker.clip.channels, speaker.clip.frequency));
+                Assert.Contains(sound, v => v != 0f);
                 Assert.Equal(Now - radio.startTime, speaker.time, 2);
                 Assert.True(speaker.time > 1.9f);
                 // After the last track the host starts the first again.

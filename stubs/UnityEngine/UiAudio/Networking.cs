@@ -1,7 +1,8 @@
-// Engine stand-in (UnityEngine.Networking): web requests for local file:// audio. A plain stand-in, not the engine.
+// Engine stand-in (UnityEngine.Networking): web requests for local file:// audio, Ogg Vorbis decoded through NVorbis. A plain stand-in, not the engine.
 using System;
+using System.Collections.Generic;
 using System.IO;
-using System.Text;
+using NVorbis;
 
 namespace UnityEngine.Networking
 {
@@ -23,12 +24,30 @@ namespace UnityEngine.Networking
             try
             {
                 string path = new Uri(url).LocalPath;
-                clip = OggVorbisInfo.Read(File.ReadAllBytes(path), Path.GetFileNameWithoutExtension(path));
+                clip = Decode(File.ReadAllBytes(path), Path.GetFileNameWithoutExtension(path));
                 result = clip != null ? Result.Success : Result.DataProcessingError;
                 if (clip == null) error = "Not an Ogg Vorbis stream: " + path;
             }
             catch (Exception e) { result = Result.ConnectionError; error = e.Message; }
             return new UnityWebRequestAsyncOperation();
+        }
+
+        /// <summary>A clip holding every decoded sample of the file; null when it is not Ogg Vorbis.</summary>
+        private static AudioClip Decode(byte[] data, string name)
+        {
+            var samples = new List<float>();
+            int channels, rate;
+            try
+            {
+                using var reader = new VorbisReader(new MemoryStream(data), true);
+                channels = reader.Channels; rate = reader.SampleRate;
+                var buffer = new float[4096 * channels];
+                for (int n; (n = reader.ReadSamples(buffer, 0, buffer.Length)) > 0;) samples.AddRange(new ArraySegment<float>(buffer, 0, n));
+            }
+            catch (Exception) { return null; }
+            AudioClip clip = AudioClip.Create(name, samples.Count / channels, channels, rate, false);
+            clip.SetData(samples.ToArray(), 0);
+            return clip;
         }
 
         public void Dispose() { }
@@ -49,28 +68,5 @@ namespace UnityEngine.Networking
     public sealed class DownloadHandlerAudioClip
     {
         public static AudioClip GetContent(UnityWebRequest www) => www.clip;
-    }
-
-    /// <summary>
-    /// Builds a silent clip of the stream's true length: channels and rate from the Vorbis
-    /// identification header on the first Ogg page, the length in samples from the last page's
-    /// granule position. Samples are not decoded.
-    /// </summary>
-    internal static class OggVorbisInfo
-    {
-        internal static AudioClip Read(byte[] b, string name)
-        {
-            if (b.Length < 28 || !IsPage(b, 0)) return null;
-            int p = 27 + b[26];
-            if (p + 16 > b.Length || b[p] != 1 || Encoding.ASCII.GetString(b, p + 1, 6) != "vorbis") return null;
-            int channels = b[p + 11], rate = BitConverter.ToInt32(b, p + 12);
-            long granule = 0;
-            for (int i = b.Length - 27; i >= 0 && granule <= 0; i--)
-                if (IsPage(b, i)) granule = BitConverter.ToInt64(b, i + 6);
-            if (channels <= 0 || rate <= 0) return null;
-            return AudioClip.Create(name, (int)Math.Max(0L, granule), channels, rate, false);
-        }
-
-        private static bool IsPage(byte[] b, int i) => b[i] == 'O' && b[i + 1] == 'g' && b[i + 2] == 'g' && b[i + 3] == 'S';
     }
 }
