@@ -44,7 +44,6 @@ namespace Unity.Netcode
         }
 
         public void ChangeOwnership(ulong newOwnerClientId) => OwnerClientId = newOwnerClientId;
-        public void RemoveOwnership() => OwnerClientId = NetworkManager.ServerClientId;
 
         private void Unspawn()
         {

@@ -20,7 +20,7 @@ public class HUDManager : NetworkBehaviour
     public ScrapItemBox[] ScrapItemBoxes;
     public List<GrabbableObject> itemsToBeDisplayed = new();
     public Material hologramMaterial;
-    int nextBoxIndex, shownHealth = 100;
+    int nextBoxIndex;
     static readonly HashSet<string> tipsSeen = new();
     ScreenShakeType lastShake;
 
@@ -84,7 +84,8 @@ public class HUDManager : NetworkBehaviour
         foreach (var t in controlTipLines) t.text = "";
     }
 
-    public void UpdateHealthUI(int health, bool hurtPlayer = true) => shownHealth = health;
+    /// <summary>The HUD draws no health here.</summary>
+    public void UpdateHealthUI(int health, bool hurtPlayer = true) { }
 
     public void ShakeCamera(ScreenShakeType shakeType) => lastShake = shakeType;
 

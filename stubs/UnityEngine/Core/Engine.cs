@@ -9,13 +9,12 @@ using UnityEngine.SceneManagement;
 namespace UnityEngine
 {
     /// <summary>
-    /// Runs the stand-in engine. <see cref="Tick"/> is one frame: BeforeFrame, Start of new behaviours,
+    /// Runs the stand-in engine. <see cref="Tick"/> is one frame: Start of new behaviours,
     /// PhysicsStep + FixedUpdate, Update, coroutines, LateUpdate, OnGUI, end-of-frame coroutines,
     /// pending Destroy calls, AfterFrame. Lifecycle methods are found by reflection, like the engine does.
     /// </summary>
     public static class Engine
     {
-        public static event Action BeforeFrame;
         public static event Action<float> PhysicsStep;
         public static event Action AfterFrame;
 
@@ -34,13 +33,9 @@ namespace UnityEngine
         private static int pruneAt = 4096, serial;
         private const int Fixed = 0, Update = 1, End = 2;
 
-        /// <summary>Live components (or GameObjects/assets) of type T on active objects.</summary>
-        public static T[] AllObjects<T>() where T : class => Find<T>(false, false, false).ToArray();
-
         public static void Tick(float dt = 1f / 60f)
         {
             Time.Advance(dt);
-            BeforeFrame?.Invoke();
             RunStarts();
             PhysicsStep?.Invoke(Time.deltaTime);
             Each(h => h.FixedUpdate);
@@ -525,8 +520,6 @@ namespace UnityEngine
         public static float realtimeSinceStartup => (float)rt;
         public static int frameCount { get; private set; }
         public static float timeScale { get; set; } = 1f;
-        /// <summary>Reported step length; a Tick runs one physics step of its own dt.</summary>
-        public static float fixedDeltaTime { get; set; } = 0.02f;
 
         internal static void Advance(float dt)
         {

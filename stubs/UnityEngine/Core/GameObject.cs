@@ -166,8 +166,6 @@ namespace UnityEngine
             return g;
         }
 
-        public static GameObject FindWithTag(string tag) => Array.Find(FindGameObjectsWithTag(tag), _ => true);
-        public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
         public static GameObject[] FindGameObjectsWithTag(string tag)
             => Engine.gameObjects.FindAll(g => g.tag == tag && g.activeInHierarchy).ToArray();
     }

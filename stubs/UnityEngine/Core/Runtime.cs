@@ -1,6 +1,5 @@
 // Engine stand-in (UnityEngine): Application, Debug, Screen, Random, LayerMask and the script attributes. A plain stand-in, not the engine.
 using System;
-using System.IO;
 
 namespace UnityEngine
 {
@@ -13,12 +12,6 @@ namespace UnityEngine
 
         /// <summary>Raised for every Debug.Log* message.</summary>
         public static event LogCallback logMessageReceived;
-
-        public static string persistentDataPath { get; internal set; } = Path.Combine(Directory.GetCurrentDirectory(), "PersistentData");
-        public static string dataPath { get; internal set; } = Directory.GetCurrentDirectory();
-        public static string version { get; internal set; } = "1.0";
-        public static bool isEditor => false;
-        public static bool isPlaying => true;
 
         /// <summary>Calls OnApplicationQuit on live behaviours and sets Engine.QuitRequested.</summary>
         public static void Quit() => Engine.Quit();
@@ -53,7 +46,6 @@ namespace UnityEngine
         public static int width { get; private set; } = 1920;
         public static int height { get; private set; } = 1080;
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
-        public static bool fullScreen { get => fullScreenMode != FullScreenMode.Windowed; set => fullScreenMode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed; }
 
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode)
         {
@@ -61,17 +53,13 @@ namespace UnityEngine
             Screen.height = height;
             fullScreenMode = fullscreenMode;
         }
-
-        public static void SetResolution(int width, int height, bool fullscreen)
-            => SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
     }
 
-    /// <summary>Seeded random numbers (the same sequence each run unless InitState is called).</summary>
+    /// <summary>Seeded random numbers (the same sequence each run).</summary>
     public static class Random
     {
         private static System.Random rng = new System.Random(1234);
 
-        public static void InitState(int seed) => rng = new System.Random(seed);
         public static float value => (float)rng.NextDouble();
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
         public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : rng.Next(minInclusive, maxExclusive);
@@ -79,16 +67,6 @@ namespace UnityEngine
         public static Vector2 insideUnitCircle
         {
             get { Vector3 p; do p = new Vector3(Range(-1f, 1f), Range(-1f, 1f)); while (p.sqrMagnitude > 1f); return p; }
-        }
-
-        public static Vector3 insideUnitSphere
-        {
-            get { Vector3 p; do p = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)); while (p.sqrMagnitude > 1f); return p; }
-        }
-
-        public static Vector3 onUnitSphere
-        {
-            get { Vector3 p; do p = insideUnitSphere; while (p.sqrMagnitude < 1e-4f); return p.normalized; }
         }
     }
 
@@ -109,14 +87,6 @@ namespace UnityEngine
         public static implicit operator LayerMask(int v) => new LayerMask { mask = v };
 
         public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? names[layer] ?? "" : "";
-        public static int NameToLayer(string layerName) => Array.IndexOf(names, layerName);
-
-        public static int GetMask(params string[] layerNames)
-        {
-            int m = 0;
-            foreach (string n in layerNames) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; }
-            return m;
-        }
     }
 
     /// <summary>Orders Update/LateUpdate/Start among behaviours: lower first (default 0).</summary>

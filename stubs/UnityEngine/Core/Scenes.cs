@@ -13,7 +13,6 @@ namespace UnityEngine.SceneManagement
         private static int lastHandle;
         internal readonly string name;
         internal readonly int handle = ++lastHandle;
-        internal bool loaded = true;
         internal SceneData(string name) => this.name = name;
     }
 
@@ -24,9 +23,7 @@ namespace UnityEngine.SceneManagement
 
         public string name => data?.name;
         public int handle => data?.handle ?? 0;
-        public bool isLoaded => data != null && data.loaded;
         public bool IsValid() => data != null;
-        public GameObject[] GetRootGameObjects() => Engine.Roots(data);
 
         public bool Equals(Scene other) => data == other.data;
         public override bool Equals(object obj) => obj is Scene s && Equals(s);
@@ -45,8 +42,6 @@ namespace UnityEngine.SceneManagement
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
         public static event UnityAction<Scene> sceneUnloaded;
 
-        public static Scene GetActiveScene() => new Scene(active);
-
         /// <summary>Single: unloads (destroys) the loaded scenes first. Either way raises sceneLoaded for the new scene.</summary>
         public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
         {
@@ -55,7 +50,6 @@ namespace UnityEngine.SceneManagement
                 foreach (SceneData s in loaded.ToArray())
                 {
                     foreach (GameObject g in Engine.Roots(s)) Engine.DestroyNow(g);
-                    s.loaded = false;
                     loaded.Remove(s);
                     sceneUnloaded?.Invoke(new Scene(s));
                 }
@@ -82,7 +76,6 @@ namespace UnityEngine.Events
         protected void Add(Delegate d) { if (d != null) calls.Add(d); }
         protected void Remove(Delegate d) => calls.Remove(d);
         protected Delegate[] Calls => calls.ToArray();
-        public void RemoveAllListeners() => calls.Clear();
     }
 
     [Serializable]

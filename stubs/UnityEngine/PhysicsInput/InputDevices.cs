@@ -169,15 +169,7 @@ namespace UnityEngine.InputSystem
         public static Keyboard current => instance ??= new Keyboard();
         public KeyControl this[Key key] => keys[key];
         public ButtonControl anyKey { get; }
-        public KeyControl bKey => this[Key.B];
-        public KeyControl eKey => this[Key.E];
-        public KeyControl gKey => this[Key.G];
-        public KeyControl qKey => this[Key.Q];
         public KeyControl f8Key => this[Key.F8];
-        public KeyControl spaceKey => this[Key.Space];
-        public KeyControl leftBracketKey => this[Key.LeftBracket];
-        public KeyControl rightBracketKey => this[Key.RightBracket];
-        public KeyControl backslashKey => this[Key.Backslash];
         public KeyControl upArrowKey => this[Key.UpArrow];
         public KeyControl downArrowKey => this[Key.DownArrow];
         public KeyControl rightArrowKey => this[Key.RightArrow];

@@ -31,9 +31,6 @@ namespace UnityEngine
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Inf,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global) =>
             Fill(Cast(origin, origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction), results);
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Inf,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global) =>
-            First(Cast(origin, origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Inf,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global) =>
             Fill(Cast(origin, origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction), results);

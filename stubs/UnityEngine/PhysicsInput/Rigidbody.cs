@@ -5,7 +5,6 @@ namespace UnityEngine
 {
     public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
     public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
 
     [Flags]
     public enum RigidbodyConstraints
@@ -17,8 +16,7 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
-        Vector3 v, w, accel;
-        bool sleeping;
+        Vector3 v, accel;
 
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
@@ -26,22 +24,14 @@ namespace UnityEngine
         public float drag { get; set; }
         public RigidbodyConstraints constraints { get; set; }
         public RigidbodyInterpolation interpolation { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
-        public Vector3 velocity { get => v; set { v = value; sleeping = false; } }
-        public Vector3 angularVelocity { get => w; set { w = value; sleeping = false; } }
+        public Vector3 velocity { get => v; set => v = value; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 
         internal void OnStandInAdded() => Physics.Ensure();
 
-        public void MovePosition(Vector3 position) => transform.position = position;
-        public void MoveRotation(Quaternion rot) => transform.rotation = rot;
-        public void Sleep() { sleeping = true; v = w = Vector3.zero; }
-        public void WakeUp() => sleeping = false;
-
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
-            sleeping = false;
             if (mode == ForceMode.Force) accel += force / mass;
             else if (mode == ForceMode.Acceleration) accel += force;
             else v += mode == ForceMode.Impulse ? force / mass : force;
@@ -50,14 +40,12 @@ namespace UnityEngine
         /// <summary>One physics step: gravity and forces, drag, constraints, then a move that stops at solids.</summary>
         internal void Step(float dt)
         {
-            if (isKinematic || sleeping) { accel = Vector3.zero; return; }
+            if (isKinematic) { accel = Vector3.zero; return; }
             v += (accel + (useGravity ? Physics.gravity : Vector3.zero)) * dt;
             accel = Vector3.zero;
             v *= 1f / (1f + drag * dt);
-            w *= 1f / (1f + 0.05f * dt);
             RigidbodyConstraints k = constraints;
             v = new Vector3(Has(k, 2) ? 0f : v.x, Has(k, 4) ? 0f : v.y, Has(k, 8) ? 0f : v.z);
-            w = new Vector3(Has(k, 16) ? 0f : w.x, Has(k, 32) ? 0f : w.y, Has(k, 64) ? 0f : w.z);
             Vector3 d = v * dt;
             float len = d.magnitude;
             if (len > 1e-6f && Solid(out Bounds b))
@@ -71,7 +59,6 @@ namespace UnityEngine
                 }
             }
             transform.position += d;
-            if (w.sqrMagnitude > 1e-10f) transform.rotation = Quaternion.AngleAxis(w.magnitude * Mathf.Rad2Deg * dt, w) * transform.rotation;
         }
 
         static bool Has(RigidbodyConstraints k, int bit) => ((int)k & bit) != 0;

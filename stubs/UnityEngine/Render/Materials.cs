@@ -56,8 +56,6 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => values[name] = value;
         public void SetFloat(string name, float value) => values[name] = value;
         public void SetTexture(string name, Texture value) => values[name] = value;
-        public Color GetColor(string name) => values.TryGetValue(name, out object v) && v is Color c ? c : default;
-        public float GetFloat(string name) => values.TryGetValue(name, out object v) && v is float f ? f : 0f;
         public Texture GetTexture(string name) => values.TryGetValue(name, out object v) ? v as Texture : null;
 
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
