@@ -282,12 +282,12 @@ namespace LethalGoHome.Tests
             Assert.Equal(2, cart.ContentCount);
             var sound = cart.GetComponent<AudioSource>();
             var shake = Traverse.Create(HUDManager.Instance).Field("lastShake");
-            shake.SetValue(ScreenShakeType.Small);
+            shake.SetValue(null);
             for (int f = 0; f < 90 && cart.CrashCount == 0; f++) Tick();
             Assert.Equal(1, cart.CrashCount);
             // Boosting head-on into the back wall: a big shake, a bounce of 1.2 x 3 straight back,
             // and loot knocked out.
-            Assert.Equal(ScreenShakeType.Big, shake.GetValue<ScreenShakeType>());
+            Assert.Equal(ScreenShakeType.Big, shake.GetValue<ScreenShakeType?>());
             Assert.Equal(-3.6f, Along(P.externalForceAutoFade), 2);
             Assert.Contains(CartAudio.Crash, sound.OneShots);
             Assert.True(cart.ContentCount < 2, "spilled nothing");

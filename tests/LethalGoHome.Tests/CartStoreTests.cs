@@ -201,11 +201,20 @@ namespace LethalGoHome.Tests
         [Theory]
         [InlineData("  Cart   DRIFT ", "Slippery drifts")]
         [InlineData("cart\tmagnet", "Bring a shopping cart close to the ship door")]
-        [InlineData("cart steeringx", "[There was no action supplied with the word.]")]
         public void UpgradeCommandsMatchWholeWords(string line, string shown)
         {
             Game.Start();
             Assert.Contains(shown, GameHost.Type(line));
+        }
+
+        // A longer word is not the command: the line is left to the game, which answers it as any unknown word.
+        [Fact]
+        public void ALongerWordIsLeftToTheGame()
+        {
+            Game.Start();
+            string answer = GameHost.Type("cart steeringx");
+            Assert.DoesNotContain("CART STEERING", answer);
+            Assert.Equal(GameHost.Type("xyzzy"), answer);
         }
 
         // A terminal without the cart among its items strips the markers and lists no cart.

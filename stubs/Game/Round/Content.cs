@@ -5,7 +5,7 @@ using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.Audio;
 
-public enum LevelWeatherType { None = -1, DustClouds, Rainy, Stormy, Foggy, Flooded, Eclipsed }
+public enum LevelWeatherType { None, Rainy, Foggy }
 
 public class ItemGroup : ScriptableObject { }
 

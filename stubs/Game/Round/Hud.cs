@@ -6,7 +6,7 @@ using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
-public enum ScreenShakeType { Small, Big, Long, VeryStrong }
+public enum ScreenShakeType { Big }
 
 /// <summary>One of the HUD boxes that show a newly found scrap item.</summary>
 public class ScrapItemBox : MonoBehaviour { public Transform itemObjectContainer; }
@@ -22,7 +22,7 @@ public class HUDManager : NetworkBehaviour
     public Material hologramMaterial;
     int nextBoxIndex;
     static readonly HashSet<string> tipsSeen = new();
-    ScreenShakeType lastShake;
+    ScreenShakeType? lastShake;
 
     void Awake()
     {

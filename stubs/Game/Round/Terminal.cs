@@ -84,7 +84,7 @@ public class Terminal : NetworkBehaviour
     public void OnSubmit()
     {
         if (textAdded == 0) return;
-        LoadNewNode(ParsePlayerSentence() ?? Node("\n[There was no action supplied with the word.]\n\n"));
+        LoadNewNode(ParsePlayerSentence() ?? Node("\nNothing to do with that word.\n\n"));
         textAdded = 0;
     }
 
@@ -123,7 +123,7 @@ public class Terminal : NetworkBehaviour
         {
             Item item = buyableItemsList[node.buyItemIndex];
             int cost = Price(node.buyItemIndex);
-            if (groupCredits < cost) text = "\nYou could not afford these items!\nYour balance is [playerCredits].\n\n";
+            if (groupCredits < cost) text = "\nNot enough credits for that.\nYour balance is [playerCredits].\n\n";
             else
             {
                 groupCredits -= cost;
