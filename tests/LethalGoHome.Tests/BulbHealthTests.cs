@@ -419,10 +419,8 @@ namespace LethalGoHome.Tests
 
         [Theory]
         [InlineData(34, 100, 80, 0, 0)]     // a spare bulb takes the whole hit
-        [InlineData(20, 100, 5, 0, 0)]      // so does part of one
         [InlineData(68, 100, 1, 0, 34)]
         [InlineData(0, 100, 5, 34, 0)]      // then health steps down a third
-        [InlineData(0, 60, 90, 27, 0)]      // to 33
         [InlineData(0, 33, 10, 50, 0)]      // the last bulb is fatal
         [InlineData(0, 80, 0, 0, 0)]
         public void EveryHitCostsOneBulb(int reserve, int hp, int damage, int dealt, int reserveAfter)

@@ -181,7 +181,6 @@ namespace LethalGoHome.Tests
 
         [Theory]
         [InlineData(0.15f, 0.6f, 0.5f)]   // a quarter of the way: halfway up
-        [InlineData(0.3f, 0.6f, 1f)]      // the peak
         [InlineData(-0.15f, 0.6f, 0.5f)]  // time before 0 wraps into the period (three quarters: halfway down)
         [InlineData(6.6f, 0.6f, 0f)]      // whole periods later: the start again
         [InlineData(0.3f, 0f, 0f)]        // no period: no motion

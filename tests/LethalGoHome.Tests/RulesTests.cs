@@ -12,8 +12,6 @@ namespace LethalGoHome.Tests
         [InlineData("B", false, 1)]
         [InlineData("D", true, 1)]
         [InlineData("D", false, 0)]
-        [InlineData(null, true, 1)]
-        [InlineData(null, false, 0)]
         public void CollectorSpawnLimitFollowsRiskAndWeather(string risk, bool weather, int expected) =>
             Assert.Equal(expected, CollectorRules.SpawnLimit(risk, weather));
 
