@@ -90,7 +90,7 @@ namespace UnityEngine
     /// <summary>PNG/JPEG decoding through StbImageSharp, PNG/JPEG encoding through StbImageWriteSharp.</summary>
     public static class ImageConversion
     {
-        /// <summary>Decodes a PNG or JPEG into the texture (resizing it); false, with the texture unchanged, for anything else.</summary>
+        /// <summary>Decodes a PNG or JPEG (or another format StbImageSharp reads) into the texture, resizing it; false, with the texture unchanged, for data it can't decode.</summary>
         public static bool LoadImage(this Texture2D tex, byte[] data)
         {
             ImageResult image;
