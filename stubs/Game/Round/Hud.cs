@@ -6,7 +6,7 @@ using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
-public enum ScreenShakeType { Small, Big, Long, VeryStrong }
+public enum ScreenShakeType { Big }
 
 /// <summary>One of the HUD boxes that show a newly found scrap item.</summary>
 public class ScrapItemBox : MonoBehaviour { public Transform itemObjectContainer; }
@@ -20,9 +20,9 @@ public class HUDManager : NetworkBehaviour
     public ScrapItemBox[] ScrapItemBoxes;
     public List<GrabbableObject> itemsToBeDisplayed = new();
     public Material hologramMaterial;
-    int nextBoxIndex, shownHealth = 100;
+    int nextBoxIndex;
     static readonly HashSet<string> tipsSeen = new();
-    ScreenShakeType lastShake;
+    ScreenShakeType? lastShake;
 
     void Awake()
     {
@@ -84,7 +84,8 @@ public class HUDManager : NetworkBehaviour
         foreach (var t in controlTipLines) t.text = "";
     }
 
-    public void UpdateHealthUI(int health, bool hurtPlayer = true) => shownHealth = health;
+    /// <summary>The HUD draws no health here.</summary>
+    public void UpdateHealthUI(int health, bool hurtPlayer = true) { }
 
     public void ShakeCamera(ScreenShakeType shakeType) => lastShake = shakeType;
 
