@@ -136,14 +136,22 @@ public class StartOfRound : NetworkBehaviour
         {
             Item item = allItemsList.itemsList.Find(i => i.itemName == s.Item);
             if (item == null || item.spawnPrefab == null) continue;
-            GameObject go = Instantiate(item.spawnPrefab, new Vector3(s.X, s.Y, s.Z), Quaternion.identity, elevatorTransform);
-            var grab = go.GetComponent<GrabbableObject>();
-            grab.fallTime = 0f;
-            grab.isInElevator = grab.isInShipRoom = grab.scrapPersistedThroughRounds = true;
-            go.GetComponent<NetworkObject>().Spawn();
+            GrabbableObject grab = SpawnInShip(item, new Vector3(s.X, s.Y, s.Z));
+            grab.scrapPersistedThroughRounds = true;
             grab.SetScrapValue(s.Value);
             if (item.saveItemVariable) grab.LoadItemSaveData(s.Data);
         }
+    }
+
+    /// <summary>An item put in the ship at a point and spawned, as a delivery or a loaded save does.</summary>
+    internal GrabbableObject SpawnInShip(Item item, Vector3 at)
+    {
+        GameObject go = Instantiate(item.spawnPrefab, at, Quaternion.identity, elevatorTransform);
+        var grab = go.GetComponent<GrabbableObject>();
+        grab.fallTime = 0f;
+        grab.isInElevator = grab.isInShipRoom = true;
+        go.GetComponent<NetworkObject>().Spawn();
+        return grab;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -139,12 +139,7 @@ public class Terminal : NetworkBehaviour
     void Deliver(Item item)
     {
         StartOfRound round = StartOfRound.Instance;
-        Vector3 at = round.elevatorTransform.TransformPoint(new Vector3(UnityEngine.Random.Range(-2f, 2f), 0.5f, UnityEngine.Random.Range(-2f, 2f)));
-        GameObject go = Instantiate(item.spawnPrefab, at, Quaternion.identity, round.elevatorTransform);
-        var grab = go.GetComponent<GrabbableObject>();
-        grab.fallTime = 0f;
-        grab.isInElevator = grab.isInShipRoom = true;
-        go.GetComponent<NetworkObject>().Spawn();
+        round.SpawnInShip(item, round.elevatorTransform.TransformPoint(new Vector3(UnityEngine.Random.Range(-2f, 2f), 0.5f, UnityEngine.Random.Range(-2f, 2f))));
     }
 
     /// <summary>Fills a page's placeholders: the store's item and vehicle lists and the credits.</summary>
