@@ -17,12 +17,7 @@ internal static partial class SelfTest
     /// </summary>
     private static IEnumerator Run()
     {
-        modErrors = 0;
-        failed = 0;
-        passed = 0;
-        errorSamples.Clear();
-        Directory.CreateDirectory(ShotDir);
-        Application.logMessageReceived += OnLog;
+        BeginChecks();
         Log("Waiting for the ship to settle...");
         yield return new WaitForSeconds(8f);
 
@@ -31,8 +26,7 @@ internal static partial class SelfTest
         List<Item> items = sor.allItemsList.itemsList;
         // The tests run along the ship's longer floor axis, from its centre.
         Bounds bounds = sor.shipInnerRoomBounds.bounds;
-        Vector3 dir = bounds.size.x >= bounds.size.z ? Vector3.right : Vector3.forward;
-        float half = (bounds.size.x >= bounds.size.z ? bounds.size.x : bounds.size.z) * 0.5f;
+        var (dir, half) = ShipAxis(bounds);
         Vector3 floor = new Vector3(bounds.center.x, p.transform.position.y, bounds.center.z);
         float yaw = Quaternion.LookRotation(dir).eulerAngles.y;
 
@@ -60,6 +54,24 @@ internal static partial class SelfTest
         yield return DepartureAndDineTest(p);
         yield return Finish();
     }
+
+    // What the self-test and the item bench start with: counts at zero, the shot folder, and the
+    // log watched for the mod's errors.
+    private static void BeginChecks()
+    {
+        modErrors = 0;
+        failed = 0;
+        passed = 0;
+        errorSamples.Clear();
+        Directory.CreateDirectory(ShotDir);
+        Application.logMessageReceived += OnLog;
+    }
+
+    // The ship's longer floor axis, and half its length.
+    private static (Vector3 dir, float half) ShipAxis(Bounds bounds) =>
+        bounds.size.x >= bounds.size.z
+            ? (Vector3.right, bounds.size.x * 0.5f)
+            : (Vector3.forward, bounds.size.z * 0.5f);
 
     private static IEnumerator BenchCollection(PlayerControllerB p, List<Item> items, Vector3 center, Vector3 dir,
         float half, float yaw, List<Item> vanilla) =>

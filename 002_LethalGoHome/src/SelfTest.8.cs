@@ -13,15 +13,10 @@ namespace LethalGoHome
         // records them from three distances, then hands over to the cart benches
         public static IEnumerator ItemBench()
         {
-            modErrors = 0;
-            failed = 0;
-            passed = 0;
-            errorSamples.Clear();
-            Directory.CreateDirectory(ShotDir);
+            BeginChecks();
             // Clears older recordings so runs don't mix.
             if (Directory.Exists(BenchDir)) Directory.Delete(BenchDir, true);
             Directory.CreateDirectory(BenchDir);
-            Application.logMessageReceived += OnLog;
 
             // Restored only if the bench runs through to the end.
             bool outlinesWere = CartConfig.SketchOutlines.Value;
@@ -34,8 +29,7 @@ namespace LethalGoHome
             PlayerControllerB p = GameNetworkManager.Instance.localPlayerController;
             List<Item> items = sor.allItemsList.itemsList;
             Bounds bounds = sor.shipInnerRoomBounds.bounds;
-            Vector3 dir = bounds.size.x >= bounds.size.z ? Vector3.right : Vector3.forward;
-            float half = (bounds.size.x >= bounds.size.z ? bounds.size.x : bounds.size.z) * 0.5f;
+            var (dir, half) = ShipAxis(bounds);
             Vector3 across = Vector3.Cross(Vector3.up, dir).normalized;
             float floor = p.transform.position.y;
             Vector3 center = new Vector3(bounds.center.x, floor, bounds.center.z);
