@@ -89,27 +89,28 @@ internal static class CartAudio
         Play(s, Boost, 1.0f, 0.95f, 1.1f);
         Play(s, boostCart, 0.7f, 0.95f, 1.1f);
     }
-    public static void PlayCrash(AudioSource s) { Play(s, Crash, 1.0f, 0.9f, 1.1f); }
+    public static void PlayCrash(AudioSource s) { EnsureClips(); Play(s, Crash, 1.0f, 0.9f, 1.1f); }
 
-    public static void PlayRam(AudioSource s) { Play(s, Ram, 1.0f, 0.9f, 1.1f); }
+    public static void PlayRam(AudioSource s) { EnsureClips(); Play(s, Ram, 1.0f, 0.9f, 1.1f); }
     public static void PlayScoop(AudioSource s) { EnsureClips(); Play(s, Scoop, 0.7f, 0.9f, 1.25f); Play(s, scoopSmall, 0.6f, 0.9f, 1.25f); }
     public static void PlaySpill(AudioSource s) { EnsureClips(); Play(s, Spill, 0.9f, 0.9f, 1.1f); Play(s, spillVoice, 0.7f, 0.9f, 1.1f); }
-    public static void PlayHop(AudioSource s) { Play(s, Hop, 0.8f, 0.95f, 1.05f); }
-    public static void PlayRatchet(AudioSource s) { Play(s, Ratchet, 0.8f, 0.95f, 1.05f); }
-    public static void PlayClank(AudioSource s) { Play(s, Clank, 1.0f, 0.95f, 1.05f); }
-    public static void PlayJetStart(AudioSource s) { Play(s, JetStart, 1.0f, 0.95f, 1.05f); }
-    public static void PlayOverheat(AudioSource s) { Play(s, Overheat, 1.0f, 0.95f, 1.05f); }
+    public static void PlayHop(AudioSource s) { EnsureClips(); Play(s, Hop, 0.8f, 0.95f, 1.05f); }
+    public static void PlayRatchet(AudioSource s) { EnsureClips(); Play(s, Ratchet, 0.8f, 0.95f, 1.05f); }
+    public static void PlayClank(AudioSource s) { EnsureClips(); Play(s, Clank, 1.0f, 0.95f, 1.05f); }
+    public static void PlayJetStart(AudioSource s) { EnsureClips(); Play(s, JetStart, 1.0f, 0.95f, 1.05f); }
+    public static void PlayOverheat(AudioSource s) { EnsureClips(); Play(s, Overheat, 1.0f, 0.95f, 1.05f); }
 
     public static void PlayChargeLevel(AudioSource s, int level)
     {
         // Level 2 or more selects the two-note chime. Any other level, including 0, gets the
         // single note.
+        EnsureClips();
         Play(s, level >= 2 ? ChargeLevel2 : ChargeLevel1, 0.7f, 1.0f, 1.0f);
     }
 
     private static void Play(AudioSource s, AudioClip clip, float volume, float minPitch, float maxPitch)
     {
-        // Every Play goes through here, so callers that skip EnsureClips still get built clips.
+        // The Play methods build the clips before reading one; this covers any other caller.
         EnsureClips();
         if (s == null || clip == null)
         {

@@ -174,7 +174,7 @@ internal static class CartControlPatches
         ViewTurnsLimited++;
 
         // Keep the stored look yaw in step with the limited body angle.
-        previousYRot(__instance) = body.localEulerAngles.y + 90f;
+        previousYRot(__instance) = body.localEulerAngles.y;
     }
 
     [HarmonyPatch(typeof(PlayerControllerB), "Jump_performed")]

@@ -201,6 +201,8 @@ namespace LethalGoHome
         private static void SetFill(RectTransform fill, float amount)
         {
             fill.anchorMax = new Vector2(Mathf.Clamp01(amount), 1f);
+            // An empty bar has zero width instead of a 4-unit inverted strip.
+            fill.offsetMax = new Vector2(amount > 0f ? -2f : 2f, -2f);
         }
 
         /// <summary>Tanks: each equals 1/<see cref="TankCount"/> of the range, and the partly-filled

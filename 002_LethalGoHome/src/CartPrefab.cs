@@ -256,8 +256,8 @@ internal static class CartPrefab
         trigger.allowUseWhileInAnimation = false;
         trigger.animationWaitTime = 0f;     // no wait before the animation starts
         trigger.clampLooking = true;        // so you can turn around and look back at what you hit
-        trigger.minVerticalClamp = 60f;
-        trigger.maxVerticalClamp = -60f;
+        trigger.minVerticalClamp = -60f;
+        trigger.maxVerticalClamp = 60f;
         trigger.horizontalClamp = 110f;     // roughly what you can reach round without twisting in the seat
         cart.seat = seat.transform;
 

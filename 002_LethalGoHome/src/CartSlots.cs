@@ -53,7 +53,8 @@ internal static class CartSlots
 
         // Drop the carried scrap first, *then* take the cart.
         taking = true;
-        __instance.StartCoroutine(DropThenTake(__instance, cart));
+        // Run on the plugin, so a player destroyed mid-drop still ends the coroutine and clears taking.
+        Plugin.Instance.StartCoroutine(DropThenTake(__instance, cart));
         // False skips the vanilla grab for this press; the coroutine grabs later.
         return false;
     }

@@ -143,8 +143,8 @@ namespace LethalGoHome
         }
 
         /// <summary>
-        /// Destroying only this component would leave the card objects under the cart, so they are
-        /// destroyed here.
+        /// Destroying only this component would leave the card objects and their root under the
+        /// cart, so they are destroyed here.
         /// </summary>
         private void OnDestroy()
         {
@@ -153,6 +153,7 @@ namespace LethalGoHome
                     foreach (var streak in side)
                         if (streak != null)
                             Destroy(streak.gameObject);
+            if (clusters != null && clusters[0] != null) Destroy(clusters[0].parent.gameObject);
         }
 
         private void LateUpdate()

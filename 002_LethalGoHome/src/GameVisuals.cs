@@ -274,9 +274,10 @@ internal static class GameVisuals
     /// </summary>
     internal static Transform TryCollectorHorn(Transform model, Transform head)
     {
+        Transform pivot = null;
         try
         {
-            var pivot = new GameObject("CollectorHornPivot").transform;
+            pivot = new GameObject("CollectorHornPivot").transform;
             pivot.SetParent(model, false);
             pivot.localPosition = new Vector3(0f, 0.49f, -0.17f);
             pivot.localRotation = Quaternion.Euler(0f, 90f, -15f);
@@ -294,6 +295,8 @@ internal static class GameVisuals
         catch (Exception exc)
         {
             Plugin.Log.LogWarning("Could not load Collector horn: " + exc.Message);
+            // The pivot made before the failure is taken off the head again.
+            if (pivot != null) UnityEngine.Object.Destroy(pivot.gameObject);
             return null;
         }
     }

@@ -40,13 +40,15 @@ internal static class RabbidAvatarProbe
                     if (len < 1 || len > 4096) throw new InvalidDataException("Invalid joint name");
                     string name = Encoding.UTF8.GetString(r.ReadBytes(len));
                     nodes[j] = new GameObject(name).transform;
+                    // Under root at once, so a read that throws later leaves no joint outside it.
+                    nodes[j].SetParent(root.transform, false);
                     // A negative parent index puts the joint directly under root.
                     parents[j] = r.ReadInt32();
                     nodes[j].localPosition = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
                     nodes[j].localRotation = new Quaternion(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
                     nodes[j].localScale = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
                 }
-                // Parents must all exist before any transform is parented.
+                // Parents must all exist before any transform is parented to its own.
                 for (int j = 0; j < n; j++) nodes[j].SetParent(parents[j] < 0 ? root.transform : nodes[parents[j]], false);
                 avatar = BuildAvatar(root, nodes);
                 Plugin.Log.LogInfo($"Rabbid humanoid probe: valid={avatar != null && avatar.isValid}, human={avatar != null && avatar.isHuman}. "

@@ -12,6 +12,7 @@ public static class RabbidPlayerModelFactory
     public static GameObject Create()
     {
         var model = new GameObject("Rabbid player model");
+        Avatar avatar = null;
         try
         {
             var preview = model.AddComponent<CollectorPreview>();
@@ -21,7 +22,7 @@ public static class RabbidPlayerModelFactory
             var animator = model.AddComponent<Animator>();
             // The model itself is the avatar root, so its whole hierarchy is taken as the skeleton
             // pose.
-            Avatar avatar = RabbidAvatarProbe.BuildAvatar(model, preview.RigNodes);
+            avatar = RabbidAvatarProbe.BuildAvatar(model, preview.RigNodes);
             if (avatar == null || !avatar.isValid || !avatar.isHuman)
                 throw new InvalidOperationException("Unity did not accept the recovered Rabbid humanoid");
             animator.avatar = avatar;
@@ -31,8 +32,9 @@ public static class RabbidPlayerModelFactory
         }
         catch
         {
-            // On any failure the partly built model is destroyed before the exception is rethrown,
-            // so callers never get a half-built object.
+            // On any failure the partly built model, and an avatar that was refused, are destroyed
+            // before the exception is rethrown, so callers never get a half-built object.
+            if (avatar != null) Object.Destroy(avatar);
             Object.Destroy(model);
             throw;
         }

@@ -22,6 +22,8 @@ public sealed class RabbidRadio : GrabbableObject
 
     private AudioSource speaker;
     private Coroutine loading;
+    // The download LoadSong waits on; a stopped LoadSong never leaves its using block, so Apply disposes it.
+    private UnityWebRequest pending;
     private float nextNoise;
 
     public override void GrabItem()
@@ -155,7 +157,7 @@ public sealed class RabbidRadio : GrabbableObject
         playing = on;
         track = index;
         startTime = started;
-        if (loading != null) StopCoroutine(loading);
+        if (loading != null) { StopCoroutine(loading); pending?.Dispose(); }
         if (speaker != null)
         {
             speaker.Stop();
@@ -170,6 +172,7 @@ public sealed class RabbidRadio : GrabbableObject
         RadioNetwork.Song song = RadioNetwork.Tracks[index];
         using (var request = UnityWebRequestMultimedia.GetAudioClip(new Uri(song.path).AbsoluteUri, AudioType.OGGVORBIS))
         {
+            pending = request;
             yield return request.SendWebRequest();
             // A later Apply may have replaced the state during the download. Unless all three
             // values still match, this load is stale and dropped.

@@ -24,7 +24,8 @@ internal static class ReactorInstaller
         {
             return;
         }
-        cart.StartCoroutine(Run(player, cart, reactor));
+        // Run on the plugin, so a cart or player that goes away cancels the fitting below.
+        Plugin.Instance.StartCoroutine(Run(player, cart, reactor));
     }
 
     private static IEnumerator Run(PlayerControllerB p, ShoppingCartItem cart, JetReactorItem reactor)

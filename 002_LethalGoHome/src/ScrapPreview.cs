@@ -88,7 +88,7 @@ internal static class ScrapPreview
                 else if (r is SkinnedMeshRenderer skin && skin.sharedMesh != null)
                 {
                     // A skinned mesh has no MeshFilter, so it is baked in its current pose into a
-                    // new Mesh.
+                    // new Mesh, destroyed with the part that shows it.
                     mesh = new Mesh();
                     skin.BakeMesh(mesh);
                 }
@@ -108,6 +108,7 @@ internal static class ScrapPreview
                 copy.transform.localRotation = Quaternion.LookRotation(m.GetColumn(2), m.GetColumn(1));
                 copy.transform.localScale = new Vector3(m.GetColumn(0).magnitude, m.GetColumn(1).magnitude, m.GetColumn(2).magnitude);
                 copy.AddComponent<MeshFilter>().sharedMesh = mesh;
+                if (r is SkinnedMeshRenderer) copy.AddComponent<BakedMesh>().mesh = mesh;
                 MeshRenderer mr = copy.AddComponent<MeshRenderer>();
                 // Each submesh gets the hologram material, and there is at least one slot even
                 // when subMeshCount is 0.
@@ -136,5 +137,12 @@ internal static class ScrapPreview
             container = null;
             source = null;
         }
+    }
+
+    private sealed class BakedMesh : MonoBehaviour
+    {
+        internal Mesh mesh;
+
+        private void OnDestroy() => Destroy(mesh);
     }
 }

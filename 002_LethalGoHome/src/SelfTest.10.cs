@@ -24,7 +24,8 @@ internal static partial class SelfTest
         Vector3 origin = Flat(p.transform.position);
         // Player position minus the current lift gives the feet height, which is the same figure
         // the log below prints.
-        float floorY = p.transform.position.y - CartLift.Current;
+        float feet = p.transform.position.y - CartLift.Current;
+        float floorY = feet;
 
         // The floor sits on the highest ground nearby, so nothing pokes through it.
         int mask = StartOfRound.Instance.collidersAndRoomMaskAndDefault;
@@ -32,11 +33,11 @@ internal static partial class SelfTest
         {
             for (int side = -1; side <= 1; side++)
             {
-                // Rays cast down from 60 m above over a grid from 2 m behind to 7.5 m ahead, in
-                // three lanes 1 m apart. A hit counts only within 6 m of the feet, so a ceiling or
-                // a deep drop does not move the floor.
-                if (Physics.Raycast(origin + dir * along + Vector3.Cross(Vector3.up, dir) * side + Vector3.up * 60f, Vector3.down, out RaycastHit hit, 120f, mask, QueryTriggerInteraction.Ignore)
-                    && Mathf.Abs(hit.point.y - floorY) < 6f)
+                // Rays cast down from 2 m above the feet over a grid from 2 m behind to 7.5 m
+                // ahead, in three lanes 1 m apart. Starting below a ceiling, they never hit it, and
+                // a hit counts only within 6 m of the feet, so a deep drop does not move the floor.
+                if (Physics.Raycast(origin + dir * along + Vector3.Cross(Vector3.up, dir) * side + Vector3.up * (feet + 2f), Vector3.down, out RaycastHit hit, 120f, mask, QueryTriggerInteraction.Ignore)
+                    && Mathf.Abs(hit.point.y - feet) < 6f)
                     floorY = Mathf.Max(floorY, hit.point.y);
             }
         }

@@ -206,8 +206,12 @@ internal static partial class SelfTest
         // Read before buying, so the keys the purchase saves can be deleted from this same file at
         // the end.
         string saveFile = GameNetworkManager.Instance.currentSaveFileName;
+        // Upgrades bought before the test are given back at the end, and their save keys kept.
+        bool hadSteering = CartUpgrades.Steering.Owned, hadDrift = CartUpgrades.Drift.Owned;
         if (look.terminal != null)
         {
+            // The crew's balance is put back once both buys are checked.
+            int credits = look.terminal.groupCredits;
             look.terminal.groupCredits = 1000;
             string details = FireBuy("cart steering", ref look);
             Check("CART STEERING shows its details", details.Contains("twice as fast") && details.Contains("BUY CART STEERING"), details.Replace("\n", " ").Trim());
@@ -221,6 +225,7 @@ internal static partial class SelfTest
             Check("buying both cart upgrades installs them",
                 CartUpgrades.Steering.Owned && CartUpgrades.Drift.Owned && look.terminal.groupCredits == bought - CartConfig.SteeringUpgradePrice.Value - CartConfig.DriftUpgradePrice.Value,
                 string.Format("steering {0}, drift {1}, credits {2} -> {3}", CartUpgrades.Steering.Owned, CartUpgrades.Drift.Owned, bought, look.terminal.groupCredits));
+            look.terminal.groupCredits = credits;
         }
         else Fail("cart upgrades at the terminal", "no terminal");
 
@@ -295,10 +300,10 @@ internal static partial class SelfTest
             string.Format("drift level 1 after {0} -> {1:0.00} s", driftReady[0] < 0f ? "never" : driftReady[0].ToString("0.00") + " s", driftReady[1]));
 
         // Leave the upgrades as they were.
-        CartUpgrades.SetForTest(CartUpgrades.Steering, false);
-        CartUpgrades.SetForTest(CartUpgrades.Drift, false);
-        // Removes the saved ownership keys so the test purchases do not carry over in the save.
-        // Failures here are ignored.
-        try { ES3.DeleteKey(CartUpgrades.Steering.Key, saveFile); ES3.DeleteKey(CartUpgrades.Drift.Key, saveFile); } catch { }
+        CartUpgrades.SetForTest(CartUpgrades.Steering, hadSteering);
+        CartUpgrades.SetForTest(CartUpgrades.Drift, hadDrift);
+        // Removes the saved ownership keys of the test purchases so they do not carry over in the
+        // save. Failures here are ignored.
+        try { if (!hadSteering) ES3.DeleteKey(CartUpgrades.Steering.Key, saveFile); if (!hadDrift) ES3.DeleteKey(CartUpgrades.Drift.Key, saveFile); } catch { }
     }
 }

@@ -136,7 +136,9 @@ namespace LethalGoHome
                 cardMat != null && GameVisuals.SeeThrough(cardMat),
                 cardMat != null ? $"{cardMat.name}: shader {cardMat.shader.name}, queue {cardMat.renderQueue}, alpha test {cardMat.IsKeywordEnabled("_ALPHATEST_ON")}" : "no loop card");
 
-            // Hide while held, and the Collector leaves items in your hands.
+            // Hide while held, and the Collector leaves items in your hands. With no test scrap (the
+            // spawn check has failed) the test ends here, after restoring the outline setting.
+            if (loot.Count == 0) { CartConfig.SketchOutlines.Value = loopsWere; yield break; }
             var first = loot[0];
             yield return GrabAt(p, first, first.transform.position);
             yield return new WaitForSeconds(0.5f);

@@ -429,6 +429,7 @@ namespace LethalGoHome.Tests
             Tick(5);
             float cart0 = Yaw(cart);
             Assert.Equal(viewTurn, Flick(90f), 2);
+            Assert.Equal(P.thisPlayerBody.localEulerAngles.y, P.previousYRot, 3);   // the look yaw kept in step
             float share = viewTurn * (1f - Mathf.Exp(-5f / 60f));
             Assert.Equal(maxTurn > 0f ? Mathf.Min(share, maxTurn / 60f) : share, Mathf.DeltaAngle(cart0, Yaw(cart)), 2);
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using GameNetcodeStuff;
+using HarmonyLib;
 using StandIn;
 using Unity.Netcode;
 using UnityEngine;
@@ -236,6 +237,22 @@ namespace LethalGoHome.Tests
                 Assert.Equal(cart, P.currentlyHeldObjectServer);
             }
             Assert.Equal(carts, UnityEngine.Object.FindObjectsOfType<ShoppingCartItem>().Length);
+
+            // Another local player, gone while its scrap is being dropped, leaves E working.
+            Tap(Key.G, 30);
+            var me = P;
+            StandAndLook(cart.transform.TransformPoint(new Vector3(0f, 0f, -1.75f)), cart.transform.TransformPoint(new Vector3(0f, 0.85f, -0.73f)));
+            var other = (PlayerControllerB)AccessTools.Method(typeof(PlayerControllerB), "StandInCreate").Invoke(null, new object[] { "Other", 9UL, 1, me.transform.position });
+            other.transform.rotation = me.transform.rotation;
+            other.gameplayCamera.transform.localRotation = me.gameplayCamera.transform.localRotation;
+            other.ItemSlots[0] = Item("Toy robot", new Vector3(-3f, 0.1f, -2.5f));
+            GameNetworkManager.Instance.localPlayerController = other;
+            AccessTools.Method(typeof(PlayerControllerB), "BeginGrabObject").Invoke(other, null);
+            other.NetworkObject.Despawn();
+            GameNetworkManager.Instance.localPlayerController = me;
+            GameHost.Run(1f);
+            TakeHandle(cart);
+            Assert.True(cart.isHeld);
         }
 
         // Pushed from the moon through the open door, scooping $25 and $35 on the way.
@@ -272,6 +289,11 @@ namespace LethalGoHome.Tests
                 Assert.Equal(cart.transform, P.transform.parent);
                 Assert.True(Vector3.Distance(P.transform.position, cart.seat.position) < 0.1f);
                 Assert.StartsWith("Climb out : ", HUDManager.Instance.controlTipLines[0].text);
+                // Seated, the view looks up and down within 60 degrees.
+                Look(-70f);
+                Assert.Equal(-60f, P.cameraUp, 3);
+                Look(30f);
+                Assert.Equal(30f, P.cameraUp, 3);
                 Tap(leave, 30);
                 Assert.Null(P.currentTriggerInAnimationWith);
                 Assert.NotEqual(cart.transform, P.transform.parent);

@@ -233,6 +233,16 @@ namespace LethalGoHome.Tests
             Assert.False(P.inSpecialInteractAnimation);
             Assert.Same(second, P.currentlyHeldObjectServer);
             Assert.Null(bare.Reactor);
+
+            // So does the cart going away during the charge.
+            P.TeleportPlayer(Start);
+            LookAt(Handle(bare));
+            Tap(Key.G);
+            Assert.True(ReactorInstaller.Installing);
+            bare.NetworkObject.Despawn();
+            GameHost.Run(0.3f);
+            Assert.False(ReactorInstaller.Installing || P.inSpecialInteractAnimation);
+            Assert.Same(second, P.currentlyHeldObjectServer);
         }
 
         // ---------------------------------------------------------------- thrust

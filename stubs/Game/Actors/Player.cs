@@ -282,7 +282,8 @@ namespace GameNetcodeStuff
             if (round.shipInnerRoomBounds != null) isInHangarShipRoom = round.shipInnerRoomBounds.bounds.Contains(middle);
         }
 
-        /// <summary>Mouse look: the body takes the yaw, the camera the pitch (cameraUp, down is positive).</summary>
+        /// <summary>Mouse look: the body takes the yaw, the camera the pitch (cameraUp, down is positive),
+        /// kept within a seat's vertical clamp while in one.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void PlayerLookInput()
         {
@@ -290,6 +291,8 @@ namespace GameNetcodeStuff
             Vector2 delta = look != null ? look.ReadValue<Vector2>() * 0.1f : Vector2.zero;
             if (delta.x != 0f) thisPlayerBody.Rotate(0f, delta.x, 0f);
             cameraUp = Mathf.Clamp(cameraUp - delta.y, -80f, 60f);
+            InteractTrigger seat = currentTriggerInAnimationWith;
+            if (seat != null && seat.clampLooking) cameraUp = Mathf.Clamp(cameraUp, seat.minVerticalClamp, seat.maxVerticalClamp);
             if (gameplayCamera != null) gameplayCamera.transform.localEulerAngles = new Vector3(cameraUp, 0f, 0f);
             previousYRot = thisPlayerBody.localEulerAngles.y;
         }
