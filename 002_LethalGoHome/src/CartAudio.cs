@@ -110,8 +110,7 @@ internal static class CartAudio
 
     private static void Play(AudioSource s, AudioClip clip, float volume, float minPitch, float maxPitch)
     {
-        // The Play methods build the clips before reading one; this covers any other caller.
-        EnsureClips();
+        // The clip was read by the Play method, which built the clips first with EnsureClips.
         if (s == null || clip == null)
         {
             return;

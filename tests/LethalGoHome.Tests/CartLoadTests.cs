@@ -99,10 +99,14 @@ namespace LethalGoHome.Tests
 
         ShoppingCartItem Cart(Vector3 at, float yaw) => Spawn<ShoppingCartItem>(CartPrefab.Prefab, at, yaw);
 
-        // Stands behind the cart, looks at its handle and presses E.
+        // Stands behind the cart and looks at its handle.
+        static void FaceHandle(ShoppingCartItem cart) =>
+            StandAndLook(cart.transform.TransformPoint(new Vector3(0f, 0f, -1.75f)), cart.transform.TransformPoint(new Vector3(0f, 0.85f, -0.73f)));
+
+        // Faces the cart's handle and presses E.
         static void TakeHandle(ShoppingCartItem cart)
         {
-            StandAndLook(cart.transform.TransformPoint(new Vector3(0f, 0f, -1.75f)), cart.transform.TransformPoint(new Vector3(0f, 0.85f, -0.73f)));
+            FaceHandle(cart);
             Tap(Key.E, 60);
         }
 
@@ -241,7 +245,7 @@ namespace LethalGoHome.Tests
             // Another local player, gone while its scrap is being dropped, leaves E working.
             Tap(Key.G, 30);
             var me = P;
-            StandAndLook(cart.transform.TransformPoint(new Vector3(0f, 0f, -1.75f)), cart.transform.TransformPoint(new Vector3(0f, 0.85f, -0.73f)));
+            FaceHandle(cart);
             var other = (PlayerControllerB)AccessTools.Method(typeof(PlayerControllerB), "StandInCreate").Invoke(null, new object[] { "Other", 9UL, 1, me.transform.position });
             other.transform.rotation = me.transform.rotation;
             other.gameplayCamera.transform.localRotation = me.gameplayCamera.transform.localRotation;
